@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+
+namespace WebClientEngine.UI
+{
+    /// <summary>
+    /// Snapshot of the attached monitors, filled once in the constructor and sorted with
+    /// MonitorComparer.
+    /// </summary>
+    public class MonitorsInfo : IDisposable
+    {
+        [DllImport("user32.dll")]
+        private static extern bool EnumDisplayMonitors(IntPtr hdc, IntPtr lprcClip, MonitorEnumDelegate lpfnEnum, IntPtr dwData);
+
+        [DllImport("user32.dll")]
+        private static extern bool GetMonitorInfo(IntPtr hmon, ref MonitorInfo mi);
+
+
+        protected List<MonitorInfo> _monitors = null;
+        public MonitorsInfo()
+        {
+            _monitors = new List<MonitorInfo>();
+            UpdateInfo();
+        }
+
+        ~MonitorsInfo()
+        {
+            Dispose();
+        }
+
+
+        /// <summary>
+        /// Called once per monitor during EnumDisplayMonitors. The size field must be set before
+        /// GetMonitorInfo reads into the struct. Returning false stops the enumeration.
+        /// </summary>
+        protected bool MonitorEnum(IntPtr hMonitor, IntPtr hdcMonitor, ref Rect lprcMonitor, IntPtr dwData)
+        {
+            MonitorInfo mi = new MonitorInfo();
+            mi.size = (uint)Marshal.SizeOf(mi);
+
+            bool success = GetMonitorInfo(hMonitor, ref mi);
+            _monitors.Add(mi);
+
+            return success;
+        }
+
+        /// <summary>
+        /// Entries are appended to the existing list and it is not cleared first. Each call
+        /// therefore adds every monitor again.
+        /// </summary>
+        public void UpdateInfo()
+        {
+            // The local keeps the delegate reachable while the callbacks run. The enumeration ends
+            // before EnumDisplayMonitors returns.
+            MonitorEnumDelegate monitorDeleg = new MonitorEnumDelegate(this.MonitorEnum);
+            EnumDisplayMonitors(IntPtr.Zero, IntPtr.Zero, monitorDeleg, IntPtr.Zero);
+
+            this._monitors.Sort(new MonitorComparer());
+        }
+
+        public Rect CalculateUnitedDesktop()
+        {
+            Rect rect = new Rect();
+            foreach(var info in _monitors)
+            {
+                rect.left = rect.left + info.monitor.left;
+                rect.top = Math.Max(rect.top, info.monitor.top);
+            }
+
+            return rect;
+        }
+
+        public List<MonitorInfo> Infos { get { return _monitors; } }
+
+
+        public void Dispose()
+        {
+            _monitors.Clear();
+        }
+
+    
+
+        protected delegate bool MonitorEnumDelegate(IntPtr hMonitor, IntPtr hdcMonitor, ref Rect lprcMonitor, IntPtr dwData);
+    }
+}
