@@ -243,6 +243,11 @@ namespace Utils
         }
 
 
+        public static void ToConsole(string format, params object[] arg)
+        {
+            ToConsole(EventLogEntryType.Information, format, arg);
+        }
+
         public static void ToConsole(EventLogEntryType logType, string format, params object[] arg)
         {
             try
