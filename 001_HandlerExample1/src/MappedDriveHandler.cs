@@ -68,7 +68,7 @@ namespace HandlerExample1
                              // The callback name is inserted into the script unescaped, so only
                              // names that pass IsCallbackName are used. Anything else falls back
                              // to the literal "jasonCallback".
-                             jasonCallback = IsCallbackName(queryNVC["jasonCallback"]) ? queryNVC["jasonCallback"] : "jasonCallback";
+                             jasonCallback = Helpers.IsCallbackName(queryNVC["jasonCallback"]) ? queryNVC["jasonCallback"] : "jasonCallback";
 
                              string reslt = string.Empty;
 
@@ -81,22 +81,15 @@ namespace HandlerExample1
                                      throw new NotSupportedException();
                              }
 
-                             Header(context1, 200, Helpers.GetMimeType(".js"));
-
                              // The reply takes the form cb({meta: {...}, result: [...] }).
-                             string resltJason = jasonCallback + "({meta: {" + Helpers.GetMeta(200) + "}, result: " + reslt + " })";
-
-                             context1.OutStream = new MemoryStream(Encoding.UTF8.GetBytes(resltJason));
+                             Helpers.JsonpReply(context1, jasonCallback, 200, reslt);
                          }
                          catch (Exception ex)
                          {
-                             Header(context1, 500, Helpers.GetMimeType(".js"));
-
                              // The message is escaped and quoted so the result stays a single
                              // string literal.
                              string reslt = @"""" + HttpUtility.JavaScriptStringEncode(ex.Message) + @"""";
-                             string resltJason = jasonCallback + "({meta: {" + Helpers.GetMeta(500) + "}, result: " + reslt + " })";
-                             context1.OutStream = new MemoryStream(Encoding.UTF8.GetBytes(resltJason));
+                             Helpers.JsonpReply(context1, jasonCallback, 500, reslt);
                              context1.OnLogging(ex.Message);
                          }
                          finally
@@ -114,32 +107,6 @@ namespace HandlerExample1
             _env = env;
         }
 
-        /// <summary>
-        /// Accepts a non-empty name that does not start with a digit and uses only ASCII letters,
-        /// digits, '_', '$' or '.'. For example, "app.cb_1" passes, while "1cb" and "cb()" fail.
-        /// </summary>
-        private static bool IsCallbackName(string name)
-        {
-            if (string.IsNullOrEmpty(name) || char.IsDigit(name[0]))
-                return false;
-            foreach (char c in name)
-            {
-                if (!((c >= 'a' && c <= 'z') || (c >= 'A' && c <= 'Z') || (c >= '0' && c <= '9') || c == '_' || c == '$' || c == '.'))
-                    return false;
-            }
-            return true;
-        }
-
-        private void Header(IHttpContext context, int code, string contenttype)
-        {
-            // A null context gets no status or headers.
-            if (context != null)
-            {
-                context.StatusCode = code;
-                context.ResponseHeaders.Add("Content-Type", contenttype);
-            }
-        }
-
         private string GetMappedDrives() 
         {
             Thread.Sleep(5000);
@@ -147,7 +114,7 @@ namespace HandlerExample1
             using (NetworkDrive networkDrive = new NetworkDrive())
             {
                 // Lists only connected disk shares.
-                foreach (Interop.NETRESOURCE myResource in networkDrive.GetNetworkDrives(ResourceScope.CONNECTED, ResourceType.DISKTREE, (ResourceUsage.CONNECTABLE | ResourceUsage.CONTAINER | ResourceUsage.RESERVED), ResourceDisplayType.SHARE))
+                foreach (NETRESOURCE myResource in networkDrive.GetNetworkDrives(ResourceScope.CONNECTED, ResourceType.DISKTREE, (ResourceUsage.CONNECTABLE | ResourceUsage.CONTAINER | ResourceUsage.RESERVED), ResourceDisplayType.SHARE))
                 {
                     string devIp = StringUtils.GetIP(myResource.lpRemoteName);
                     sbJson.Append("{");

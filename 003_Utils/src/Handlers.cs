@@ -47,7 +47,7 @@ namespace Utils
         UAParser.ClientInfo BrowserCapabilities { get; }
         bool CanReadOutStream { get; }
         bool InBoundaries { get; }
-        long GetSize { get; }
+        long GetRemainBufferSize { get; }
         void SetHandlerContext(object context);
         void OnProcessed();
         void OnLogging(string message);

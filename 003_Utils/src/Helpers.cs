@@ -115,6 +115,42 @@ namespace Utils
 
         }
 
+        /// <summary>
+        /// Accepts a non-empty name that does not start with a digit and uses only ASCII letters,
+        /// digits, '_', '$' or '.'. For example, "app.cb_1" passes, while "1cb" and "cb()" fail.
+        /// </summary>
+        public static bool IsCallbackName(string name)
+        {
+            if (string.IsNullOrEmpty(name) || char.IsDigit(name[0]))
+                return false;
+            foreach (char c in name)
+            {
+                if (!((c >= 'a' && c <= 'z') || (c >= 'A' && c <= 'Z') || (c >= '0' && c <= '9') || c == '_' || c == '$' || c == '.'))
+                    return false;
+            }
+            return true;
+        }
+
+        public static void Header(IHttpContext context, int code, string contenttype)
+        {
+            // A null context gets no status or headers.
+            if (context != null)
+            {
+                context.StatusCode = code;
+                context.ResponseHeaders.Add("Content-Type", contenttype);
+            }
+        }
+
+        /// <summary>
+        /// Puts the JSONP reply cb({meta: {...}, result: ... }) with its status into the context.
+        /// </summary>
+        public static void JsonpReply(IHttpContext context, string jasonCallback, int code, string reslt)
+        {
+            Header(context, code, GetMimeType(".js"));
+            string resltJason = jasonCallback + "({meta: {" + GetMeta(code) + "}, result: " + reslt + " })";
+            context.OutStream = new MemoryStream(Encoding.UTF8.GetBytes(resltJason));
+        }
+
         public static string GetErrorDesc(int code)
         {
             switch (code)

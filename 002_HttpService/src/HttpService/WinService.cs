@@ -24,6 +24,8 @@ namespace HttpService
         {
             this.components = new System.ComponentModel.Container();
             this.ServiceName = global::Utils.Properties.Settings.Default.SERVICE_NAME;
+            this.CanPauseAndContinue = true;
+            this.CanShutdown = true;
         }
 
         protected override void Dispose(bool disposing)

@@ -51,7 +51,7 @@ namespace HttpService.Remoting {
                 col["clientConnectionLimit"] = 100; //Support up to 100 clients
                 col["connectionTimeout"] = -1; //Support unlimited connections for now (DOS)
                 col["retryCount"] = 10;
-                _serverChannel = new IpcChannel(col, new BinaryClientFormatterSinkProvider(col, null), new BinaryServerFormatterSinkProvider(col, null));                    
+                _serverChannel = new IpcChannel(col, new BinaryClientFormatterSinkProvider(), new BinaryServerFormatterSinkProvider(new Hashtable { { "typeFilterLevel", col["typeFilterLevel"] } }, null));                    
                 ChannelServices.RegisterChannel(_serverChannel, false);
 
                 //Start object

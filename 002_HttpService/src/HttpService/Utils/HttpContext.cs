@@ -4,7 +4,7 @@ using System.IO;
 using System.Collections.Specialized;
 using Utils;
 
-namespace HttpService
+namespace HttpService.Utils
 {
     /// <summary>
     /// Wraps an HttpListenerContext. Response headers and cookies are gathered in this object and
@@ -22,10 +22,15 @@ namespace HttpService
         Stream _outStream = null;
         global::Utils.Boundaries _boundaries = new global::Utils.Boundaries();
         object _handlerContext = null;
+        Session _session = null;
+        Guid _key = Guid.NewGuid();
+        SpeedTester _speedTester = new SpeedTester();
+        byte[] _buffer = new byte[32768];
 
         public HttpContext(HttpListenerContext ctx)
         {
             _ctx = ctx;
+            _session = new Session(ctx.Request.Cookies);
         }
 
         ~HttpContext()
@@ -76,6 +81,9 @@ namespace HttpService
             set
             {
                 _outStream = value;
+                // The whole stream is sent unless a handler sets Range afterwards.
+                try { _boundaries.Left = 0; _boundaries.Right = value.Length - 1; }
+                catch { }
             }
         }
 
@@ -116,6 +124,54 @@ namespace HttpService
             {
                 return _boundaries;
             }
+        }
+
+        /// <summary>
+        /// The same object as Boundaries.
+        /// </summary>
+        public Boundaries Range
+        {
+            get
+            {
+                return _boundaries;
+            }
+        }
+
+        public Session Session
+        {
+            get
+            {
+                return _session;
+            }
+        }
+
+        public Guid GetUniqueKeyPerRequest
+        {
+            get
+            {
+                return _key;
+            }
+        }
+
+        public SpeedTester SpeedTester
+        {
+            get
+            {
+                return _speedTester;
+            }
+        }
+
+        public byte[] Buffer
+        {
+            get
+            {
+                return _buffer;
+            }
+        }
+
+        public void InitBuffer(int size)
+        {
+            _buffer = new byte[size];
         }
 
         public int StatusCode
@@ -221,7 +277,7 @@ namespace HttpService
             }
         }
 
-        public long GetSize
+        public long GetRemainBufferSize
         {
             get
             {
@@ -254,5 +310,21 @@ namespace HttpService
         }
 
         #endregion
+    }
+
+    /// <summary>
+    /// The session of a request: its cookie is the one the request sent, else a new id.
+    /// </summary>
+    class Session
+    {
+        public const string CookieName = "SessionId";
+
+        public Session(CookieCollection requestCookies)
+        {
+            Cookie sent = requestCookies[CookieName];
+            Cookie = new Cookie(CookieName, sent != null ? sent.Value : Guid.NewGuid().ToString("N"), "/");
+        }
+
+        public Cookie Cookie { get; private set; }
     }
 }
