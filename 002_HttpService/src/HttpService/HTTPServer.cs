@@ -193,9 +193,6 @@ namespace HttpService
                             handles.Add(state.AsyncWaitHandle);
                             WaitHandle.WaitAny(handles.ToArray());
                             handles.Remove(state.AsyncWaitHandle);
-                            // Closing the handle each round stops one wait handle per request from
-                            // piling up.
-                            state.AsyncWaitHandle.Close();
 
                             // A zero-timeout check tells a stop signal apart from a completed
                             // accept. Stopping the listener aborts any accept still pending, and
@@ -205,6 +202,10 @@ namespace HttpService
                                 l.Stop();
                                 return;
                             }
+
+                            // Closing the handle each round stops one wait handle per request from
+                            // piling up. On a stop it stays open: the aborted accept still sets it.
+                            state.AsyncWaitHandle.Close();
 
                             // Runs once per accepted request. Suspend and Resume toggle the state
                             // it reads.
