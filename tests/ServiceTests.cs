@@ -180,6 +180,7 @@ namespace Tests
         [Fact]
         public void BrowseAnswersJsonpAndChecksTheCallback()
         {
+            Assert.Equal("app.cb({meta: {code:200}, result: true })", _f.Get("/browse.js?path=" + Uri.EscapeDataString(_f.Dir) + "&jasonCallback=app.cb").Text);
             var missing = _f.Get("/browse.js?jasonCallback=app.cb");
             Assert.Equal(400, missing.Status);
             Assert.Equal("app.cb({meta: {code:400,error_message:\"Bad Request\"}, result: \"The path is missing\" })", missing.Text);
@@ -189,9 +190,21 @@ namespace Tests
         [Fact]
         public void PluginFromHandlersFolderListsMappedDrives()
         {
-            var drives = _f.Get("/getmappeddrives.js?jasonCallback=1cb");
-            Assert.Equal(Utils.Helpers.GetMimeType(".js"), drives.Type);
-            Assert.StartsWith("jasonCallback({meta: {code:", drives.Text);
+            // The Windows stand-in reads the connections from this file.
+            string connections = _f.Dir + "-connections";
+            File.WriteAllLines(connections, new[] { @"\\192.0.2.10\music M:", @"\\fileserver\docs N:" });
+            Environment.SetEnvironmentVariable("WIN32_CONNECTIONS", connections);
+            try
+            {
+                var drives = _f.Get("/getmappeddrives.js?jasonCallback=1cb");
+                Assert.Equal(Utils.Helpers.GetMimeType(".js"), drives.Type);
+                Assert.Equal(@"jasonCallback({meta: {code:200}, result: [{devIp:""192.0.2.10"",remotePath:""\\\\192.0.2.10\\music"",localPath:""M:""},"
+                    + @"{devIp:"""",remotePath:""\\\\fileserver\\docs"",localPath:""N:""}] })", drives.Text);
+            }
+            finally
+            {
+                File.Delete(connections);
+            }
         }
     }
 
