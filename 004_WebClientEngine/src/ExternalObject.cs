@@ -50,6 +50,11 @@ namespace WebClientEngine {
         private string _rscontext = string.Empty;
 
         /// <summary>
+        /// The message of the last error that a call met
+        /// </summary>
+        private string _lastError = string.Empty;
+
+        /// <summary>
         /// The instance of myself
         /// </summary>
         private static ExternalObject instance = null;
@@ -161,7 +166,9 @@ namespace WebClientEngine {
                 string message = string.Empty;
                 // Open system Default Internet Browser window
                 Utils.Helpers.StartIExplorer(path, out message);
+                _lastError = message;
             } catch (Exception exception) {
+                _lastError = exception.Message;
                 Utils.Helpers.ToConsole("CloudService.OpenInternetBrowser, Exception: {0}", exception.Message);
             }
         }
@@ -184,6 +191,7 @@ namespace WebClientEngine {
                 parameters.Add(path);
                 System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(StartExplorerAsync), parameters);
             } catch (Exception e) {
+                _lastError = e.Message;
                 Utils.Helpers.ToConsole("CloudService.OpenFolder, Exception: {0}", e.Message);
             }
             Utils.Helpers.ToConsole("CloudService.OpenFolder({0}), Out", path);
@@ -204,6 +212,7 @@ namespace WebClientEngine {
                     System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(StartLocalExplorerAsync), path);
                 }
             } catch (Exception e) {
+                _lastError = e.Message;
                 Utils.Helpers.ToConsole("CloudService.OpenLocalFolder, Exception: {0}", e.Message);
             } finally {
                 // Release incoming argument
@@ -237,6 +246,13 @@ namespace WebClientEngine {
         /// </summary>
         public string GetDomain() {
             return Session.Instance.Host;
+        }
+
+        /// <summary>
+        /// Returns the message of the last error that a call met, empty when none
+        /// </summary>
+        public string GetLastError() {
+            return _lastError;
         }
 
         /// <summary>
@@ -563,6 +579,7 @@ namespace WebClientEngine {
                     drive.MapDrive(username, password);
                     Utils.Helpers.ToConsole("CloudService.NetAddConnection to share: {0}; Out", drive.ShareName);
                 } catch (Exception e) {
+                    _lastError = e.Message;
                     Utils.Helpers.ToConsole("CloudService.NetAddConnection, Exception: {0}", e.Message);
                 }
             }

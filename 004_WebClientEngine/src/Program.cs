@@ -43,6 +43,10 @@ namespace WebClientEngine
                 // 允许命令控制台
                 Utils.Helpers.EnableConsole(Properties.Settings.Default.ENABLE_CONSOLE);
 
+                // 异常处理事件
+                AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
+                Application.ThreadException += new ThreadExceptionEventHandler(UI_ThreadException);
+
                 // Visual styles and text rendering must be set before the first window is created,
                 // so these calls must stay ahead of Application.Run.
                 Application.EnableVisualStyles();

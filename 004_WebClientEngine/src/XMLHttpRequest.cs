@@ -558,6 +558,25 @@ namespace WebClientEngine
             return "";
         }
 
+        /// <summary>
+        /// The response is always read as text, so there is no type to override.
+        /// </summary>
+        public void overrideMimeType(string mime)
+        {
+        }
+
+        /// <summary>
+        /// Calls the callbacks registered for the event type.
+        /// </summary>
+        public bool dispatchEvent(string type)
+        {
+            if (_scriptEvents != null)
+            {
+                _scriptEvents.TriggerEvent(type, null);
+            }
+            return true;
+        }
+
         #endregion
 
         #region IDisposable Members

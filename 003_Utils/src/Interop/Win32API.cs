@@ -127,7 +127,7 @@ namespace Utils.Interop
         private static extern int SHParseDisplayName(string pszName, IntPtr pbc, out IntPtr ppidl, uint sfgaoIn, out uint psfgaoOut);
 
         [DllImport("shell32.dll", CharSet = CharSet.Auto)]
-        private static extern IntPtr ILCreateFromPath(string pszPath);
+        public static extern IntPtr ILCreateFromPath(string pszPath);
 
         [DllImport("shell32.dll")]
         private static extern void ILFree(IntPtr pidl);

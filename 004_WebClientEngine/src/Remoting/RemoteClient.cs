@@ -31,10 +31,11 @@ namespace WebClientEngine.Remoting {
             props["connectionTimeout"] = -1;
             props["retryCount"] = 10;
             //
-            // Create a new IPC client channel
+            // Create a new IPC client channel; the formatter sink providers get only the key they
+            // take (Mono's throw on the channel's other keys)
             _client = new IpcChannel(props,
-                new BinaryClientFormatterSinkProvider(props, null),
-                new BinaryServerFormatterSinkProvider(props, null));
+                new BinaryClientFormatterSinkProvider(),
+                new BinaryServerFormatterSinkProvider(new System.Collections.Hashtable { { "typeFilterLevel", props["typeFilterLevel"] } }, null));
 
             // Register the newly created IPC clien channel
             ChannelServices.RegisterChannel(_client, false);

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Utils.Interop;
 
 namespace WebClientEngine.UI
 {
@@ -8,9 +9,9 @@ namespace WebClientEngine.UI
 
         public uint size;
 
-        public Rect monitor;
+        public RECT monitor;
 
-        public Rect work;
+        public RECT work;
 
         public uint flags;
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using Utils.Interop;
 
 namespace WebClientEngine.UI
 {
@@ -34,7 +35,7 @@ namespace WebClientEngine.UI
         /// Called once per monitor during EnumDisplayMonitors. The size field must be set before
         /// GetMonitorInfo reads into the struct. Returning false stops the enumeration.
         /// </summary>
-        protected bool MonitorEnum(IntPtr hMonitor, IntPtr hdcMonitor, ref Rect lprcMonitor, IntPtr dwData)
+        protected bool MonitorEnum(IntPtr hMonitor, IntPtr hdcMonitor, ref RECT lprcMonitor, IntPtr dwData)
         {
             MonitorInfo mi = new MonitorInfo();
             mi.size = (uint)Marshal.SizeOf(mi);
@@ -59,9 +60,9 @@ namespace WebClientEngine.UI
             this._monitors.Sort(new MonitorComparer());
         }
 
-        public Rect CalculateUnitedDesktop()
+        public RECT CalculateUnitedDesktop()
         {
-            Rect rect = new Rect();
+            RECT rect = new RECT();
             foreach(var info in _monitors)
             {
                 rect.left = rect.left + info.monitor.left;
@@ -81,6 +82,6 @@ namespace WebClientEngine.UI
 
     
 
-        protected delegate bool MonitorEnumDelegate(IntPtr hMonitor, IntPtr hdcMonitor, ref Rect lprcMonitor, IntPtr dwData);
+        protected delegate bool MonitorEnumDelegate(IntPtr hMonitor, IntPtr hdcMonitor, ref RECT lprcMonitor, IntPtr dwData);
     }
 }
