@@ -316,11 +316,18 @@ namespace WebClientEngine
 
         public void addEventListener(string eventId, object callback)
         {
+            if (_scriptEvents == null)
+            {
+                _scriptEvents = new ScriptEventDelegate();
+            }
             _scriptEvents.Add(eventId, callback);
         }
         public void removeEventListener(string eventId, object callback)
         {
-            _scriptEvents.Remove(eventId, callback);
+            if (_scriptEvents != null)
+            {
+                _scriptEvents.Remove(eventId, callback);
+            }
         }
         public void open(string method, string url, [System.Runtime.InteropServices.Optional] object async, [System.Runtime.InteropServices.Optional] object username,[System.Runtime.InteropServices.Optional] object password)
         {
