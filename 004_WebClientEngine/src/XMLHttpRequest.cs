@@ -377,8 +377,9 @@ namespace WebClientEngine
                     System.Console.WriteLine(string.Format("XMLHttpRequest.open,  Cookies - {0}", Session.Instance.ToString()));// test only
                     Helpers.ToConsole("XMLHttpRequest.open,  Cookies - {0}", Session.Instance.ToString());// test only
                 }
-                // Set proper state
+                // Set proper state; the text of an earlier request is dropped
                 _readyState = (int)ReadyState.LOADING;
+                _responseText.Length = 0;
 
                 System.Console.WriteLine(string.Format("XMLHttpRequest.Open - {0}", u.OriginalString)); 
                 Helpers.ToConsole("XMLHttpRequest.Open - {0}", u.OriginalString);

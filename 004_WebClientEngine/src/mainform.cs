@@ -28,14 +28,13 @@ namespace WebClientEngine
             TopMost = true;
 
             // The local service's address, read over IPC, is the host of relative requests
+            // (its port is read even when the event subscription of Start fails)
             string host = string.Empty;
-            if (RemoteClient.Instance.Start())
+            RemoteClient.Instance.Start();
+            string port = RemoteClient.Instance.HttpPort;
+            if (!string.IsNullOrEmpty(port))
             {
-                string port = RemoteClient.Instance.HttpPort;
-                if (!string.IsNullOrEmpty(port))
-                {
-                    host = string.Format("http://localhost:{0}/", port);
-                }
+                host = string.Format("http://localhost:{0}/", port);
             }
             _external = ExternalObject.Instance(_webRender, host, string.Empty);
             _external.Shutdown += (sender, e) => Close();
