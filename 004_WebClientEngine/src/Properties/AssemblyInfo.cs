@@ -1,0 +1,4 @@
+using System.Runtime.CompilerServices;
+
+// The tests reach ExternalObject's window events, which are internal
+[assembly: InternalsVisibleTo("Tests")]
