@@ -20,7 +20,7 @@ namespace WebClientExample
         public ScriptFunction(string name) { _name = name; }
         public void Call(params object[] args)
         {
-            Console.WriteLine("  => {0}({1})", _name, string.Join(", ", Array.ConvertAll(args ?? new object[0], a => a is ExternalObject ? "window.external" : Convert.ToString(a))));
+            Console.Write("\n  => {0}({1})", _name, string.Join(", ", Array.ConvertAll(args ?? new object[0], a => a is ExternalObject ? "window.external" : Convert.ToString(a))));
             Fired.Set();
         }
     }
@@ -39,19 +39,22 @@ namespace WebClientExample
             try
             {
                 result = form.Invoke(script);
-                Console.WriteLine("{0} -> {1}", call, result ?? "(done)");
+                Console.Write("\n{0} -> {1}", call, result ?? "(done)");
             }
             catch (Exception e)
             {
                 e = e is TargetInvocationException ? e.InnerException : e;
-                Console.WriteLine("{0} -> throws {1}: {2}", call, e.GetType().Name, e.Message);
+                Console.Write("\n{0} -> throws {1}: {2}", call, e.GetType().Name, e.Message);
             }
             return result;
         }
 
         static void Wait(string what)
         {
-            Console.WriteLine(ScriptFunction.Fired.WaitOne(10000) ? "" : "  (no " + what + " within 10 s)");
+            if (!ScriptFunction.Fired.WaitOne(10000))
+            {
+                Console.Write("\n  (no {0} within 10 s)", what);
+            }
         }
 
         static void Main(string[] args)
@@ -69,7 +72,7 @@ namespace WebClientExample
                 form = Application.OpenForms.Count > 0 ? Application.OpenForms[0] : null;
             }
             ExternalObject ext = (ExternalObject)form.Invoke((Func<object>)(() => ((WebBrowser)form.Controls[0]).ObjectForScripting));
-            Console.WriteLine("window at {0}, size {1}", form.Bounds.Location, form.Bounds.Size);
+            Console.Write("\nwindow at {0}, size {1}", form.Bounds.Location, form.Bounds.Size);
 
             // window.external
             Page("HostName", () => ext.HostName);
@@ -130,7 +133,7 @@ namespace WebClientExample
 
             Page("Exit()", () => { ext.Exit(); return null; });
             ui.Join(10000);
-            Console.WriteLine("window closed: {0}", !ui.IsAlive);
+            Console.WriteLine("\nwindow closed: {0}", !ui.IsAlive);
         }
     }
 }
