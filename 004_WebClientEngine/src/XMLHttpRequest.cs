@@ -316,11 +316,18 @@ namespace WebClientEngine
 
         public void addEventListener(string eventId, object callback)
         {
+            if (_scriptEvents == null)
+            {
+                _scriptEvents = new ScriptEventDelegate();
+            }
             _scriptEvents.Add(eventId, callback);
         }
         public void removeEventListener(string eventId, object callback)
         {
-            _scriptEvents.Remove(eventId, callback);
+            if (_scriptEvents != null)
+            {
+                _scriptEvents.Remove(eventId, callback);
+            }
         }
         public void open(string method, string url, [System.Runtime.InteropServices.Optional] object async, [System.Runtime.InteropServices.Optional] object username,[System.Runtime.InteropServices.Optional] object password)
         {
@@ -370,8 +377,9 @@ namespace WebClientEngine
                     System.Console.WriteLine(string.Format("XMLHttpRequest.open,  Cookies - {0}", Session.Instance.ToString()));// test only
                     Helpers.ToConsole("XMLHttpRequest.open,  Cookies - {0}", Session.Instance.ToString());// test only
                 }
-                // Set proper state
+                // Set proper state; the text of an earlier request is dropped
                 _readyState = (int)ReadyState.LOADING;
+                _responseText.Length = 0;
 
                 System.Console.WriteLine(string.Format("XMLHttpRequest.Open - {0}", u.OriginalString)); 
                 Helpers.ToConsole("XMLHttpRequest.Open - {0}", u.OriginalString);
@@ -556,6 +564,25 @@ namespace WebClientEngine
                 if (_scriptEvents != null) Helpers.Invoke(_host, new Invoker(() => { _scriptEvents.TriggerEvent("onerror", new object[] { e.Message }); return null; }));
             }
             return "";
+        }
+
+        /// <summary>
+        /// The response is always read as text, so there is no type to override.
+        /// </summary>
+        public void overrideMimeType(string mime)
+        {
+        }
+
+        /// <summary>
+        /// Calls the callbacks registered for the event type.
+        /// </summary>
+        public bool dispatchEvent(string type)
+        {
+            if (_scriptEvents != null)
+            {
+                _scriptEvents.TriggerEvent(type, null);
+            }
+            return true;
         }
 
         #endregion
