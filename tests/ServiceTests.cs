@@ -192,13 +192,13 @@ namespace Tests
         {
             // The Windows stand-in reads the connections from this file.
             string connections = _f.Dir + "-connections";
-            File.WriteAllLines(connections, new[] { @"\\192.0.2.10\music M:", @"\\fileserver\docs N:" });
+            File.WriteAllLines(connections, new[] { @"\\127.0.0.1\music M:", @"\\fileserver\docs N:" });
             Environment.SetEnvironmentVariable("WIN32_CONNECTIONS", connections);
             try
             {
                 var drives = _f.Get("/getmappeddrives.js?jasonCallback=1cb");
                 Assert.Equal(Utils.Helpers.GetMimeType(".js"), drives.Type);
-                Assert.Equal(@"jasonCallback({meta: {code:200}, result: [{devIp:""192.0.2.10"",remotePath:""\\\\192.0.2.10\\music"",localPath:""M:""},"
+                Assert.Equal(@"jasonCallback({meta: {code:200}, result: [{devIp:""127.0.0.1"",remotePath:""\\\\127.0.0.1\\music"",localPath:""M:""},"
                     + @"{devIp:"""",remotePath:""\\\\fileserver\\docs"",localPath:""N:""}] })", drives.Text);
             }
             finally
