@@ -422,16 +422,18 @@ void *SHBrowseForFolder(BROWSEINFO *bi)
     return pidl;
 }
 
+static int reachable(const char *path); /* with the network connections below */
+
 HRESULT SHParseDisplayName(const uint16_t *name, void *bc, void **pidl, uint32_t sfgao_in, uint32_t *sfgao_out)
 {
     char p[4096];
     narrow(name, p, sizeof p);
-    *pidl = pidl_from_path(p);
+    *pidl = reachable(p) ? pidl_from_path(p) : NULL;
     *sfgao_out = 0;
-    return S_OK;
+    return *pidl ? S_OK : (HRESULT)0x80070002; /* HRESULT_FROM_WIN32(ERROR_FILE_NOT_FOUND) */
 }
 
-void *ILCreateFromPath(const char *path) { return path ? pidl_from_path(path) : NULL; }
+void *ILCreateFromPath(const char *path) { return path && reachable(path) ? pidl_from_path(path) : NULL; }
 void ILFree(void *pidl) { free(pidl); }
 
 HRESULT SHOpenFolderAndSelectItems(const void *pidl, uint32_t count, const void **items, int flags)
@@ -508,6 +510,25 @@ static void write_connections(connections *c)
     for (int i = 0; f && i < c->count; i++)
         fprintf(f, *c->local[i] ? "%s %s\n" : "%s\n", c->remote[i], c->local[i]);
     if (f) fclose(f);
+}
+
+/* A path names something that exists here, or lies on a connected share (\\server\share...). */
+static int reachable(const char *path)
+{
+    char p[4096];
+    struct stat st;
+    if (!strncmp(path, "\\\\", 2)) {
+        connections c;
+        read_connections(&c);
+        for (int i = 0; i < c.count; i++) {
+            size_t n = strlen(c.remote[i]);
+            if (!strncasecmp(path, c.remote[i], n) && (path[n] == 0 || path[n] == '\\')) return 1;
+        }
+        return 0;
+    }
+    snprintf(p, sizeof p, "%s", path);
+    for (char *q = strchr(p, '\\'); q; q = strchr(q, '\\')) *q = '/';
+    return stat(p, &st) == 0;
 }
 
 int WNetAddConnection2(NETRESOURCE *nr, const char *password, const char *user, int flags)
