@@ -119,6 +119,10 @@ namespace Tests
             Assert.Equal("<svg/>", svg.Text);
             Assert.StartsWith("SessionId=abc123", svg.Headers["Set-Cookie"]);
             Assert.NotEqual(cookie, _f.Get("/").Headers["Set-Cookie"]);
+
+            // At start the service put a shortcut to its page on the desktop.
+            string shortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Utils.Properties.Settings.Default.SERVICE_NAME + ".url");
+            Assert.Contains("URL=http://localhost:" + _f.Port + "/", File.ReadAllText(shortcut));
         }
 
         [Fact]
@@ -185,6 +189,9 @@ namespace Tests
             Assert.Equal(400, missing.Status);
             Assert.Equal("app.cb({meta: {code:400,error_message:\"Bad Request\"}, result: \"The path is missing\" })", missing.Text);
             Assert.StartsWith("jasonCallback(", _f.Get("/browse.js?jasonCallback=1cb").Text);
+            var notOpened = _f.Get("/browse.js?path=" + Uri.EscapeDataString(_f.Dir + "-none") + "&jasonCallback=cb");
+            Assert.Equal(500, notOpened.Status);
+            Assert.StartsWith("cb({meta: {code:500,error_message:\"Unrecoverable Error\"}, result: \"", notOpened.Text);
         }
 
         [Fact]
@@ -204,6 +211,23 @@ namespace Tests
             finally
             {
                 File.Delete(connections);
+            }
+        }
+    }
+
+    public class InstallerTests
+    {
+        [Fact]
+        public void CommittedServiceGetsRestartOnFailureThroughTheServiceControlManager()
+        {
+            // Mono's installers never raise Committed; it is raised here as Windows' installer
+            // raises it once the service is installed.
+            var service = new ProjectInstaller().Installers[1];
+            typeof(System.Configuration.Install.Installer).GetMethod("OnCommitted", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(service, new object[] { new System.Collections.Hashtable() });
+            using (var scm = new Utils.ServiceControlManager(Utils.Properties.Settings.Default.SERVICE_NAME))
+            {
+                Assert.True(scm.HasRestartOnFailure());
             }
         }
     }

@@ -536,8 +536,10 @@ int WNetAddConnection2(NETRESOURCE *nr, const char *password, const char *user, 
     connections c;
     read_connections(&c);
     const char *local = nr->local ? nr->local : "";
-    for (int i = 0; *local && i < c.count; i++)
-        if (!strcasecmp(c.local[i], local)) return ERROR_ALREADY_ASSIGNED;
+    for (int i = 0; i < c.count; i++) {
+        if (!*local && !*c.local[i] && nr->remote && !strcasecmp(c.remote[i], nr->remote)) return 0;
+        if (*local && !strcasecmp(c.local[i], local)) return ERROR_ALREADY_ASSIGNED;
+    }
     if (c.count == 64 || !nr->remote) return ERROR_INVALID_HANDLE;
     snprintf(c.remote[c.count], 512, "%s", nr->remote);
     snprintf(c.local[c.count], 16, "%s", local);
