@@ -207,9 +207,20 @@ namespace Tests
                 Assert.Equal(Utils.Helpers.GetMimeType(".js"), drives.Type);
                 Assert.Equal(@"jasonCallback({meta: {code:200}, result: [{devIp:""127.0.0.1"",remotePath:""\\\\127.0.0.1\\music"",localPath:""M:""},"
                     + @"{devIp:"""",remotePath:""\\\\fileserver\\docs"",localPath:""N:""}] })", drives.Text);
+
+                File.WriteAllText(connections, "");
+                Assert.Equal("cb({meta: {code:200}, result: [] })", _f.Get("/getmappeddrives.js?jasonCallback=cb").Text);
+
+                // A network that is down: the enumeration fails.
+                File.Delete(connections);
+                Directory.CreateDirectory(connections);
+                var failed = _f.Get("/getmappeddrives.js?jasonCallback=cb");
+                Assert.Equal(500, failed.Status);
+                Assert.StartsWith("cb({meta: {code:500,error_message:\"Unrecoverable Error\"}, result: \"", failed.Text);
             }
             finally
             {
+                if (Directory.Exists(connections)) Directory.Delete(connections);
                 File.Delete(connections);
             }
         }

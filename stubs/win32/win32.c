@@ -7,7 +7,8 @@
  *   WIN32_SCREEN       size of the one (primary) monitor, WIDTHxHEIGHT; default 1024x768
  *   WIN32_TASKBAR      edge the taskbar is docked to: bottom, top, left or right; default bottom
  *   WIN32_CONNECTIONS  network connections file, one "share [local-name]" a line;
- *                      default $HOME/.win32-stub/connections
+ *                      default $HOME/.win32-stub/connections (a folder there:
+ *                      the network is down)
  *   BROWSER            the program for URL schemes (AssocQueryString); unset: no association
  *   HOME               special folders: $HOME/Desktop, $HOME/.win32-stub/Windows
  *
@@ -23,6 +24,7 @@
 #include <string.h>
 #include <strings.h>
 #include <sys/stat.h>
+#include <unistd.h>
 #include <arpa/inet.h>
 
 typedef int BOOL;
@@ -38,6 +40,7 @@ typedef struct { int left, top, right, bottom; } RECT;
 #define ERROR_FILE_NOT_FOUND 2
 #define ERROR_ACCESS_DENIED 5
 #define ERROR_INVALID_HANDLE 6
+#define ERROR_NO_NETWORK 1222
 #define ERROR_ALREADY_ASSIGNED 85
 #define ERROR_INSUFFICIENT_BUFFER 122
 #define ERROR_MORE_DATA 234
@@ -565,8 +568,13 @@ int WNetCancelConnection2(const char *name, int flags, BOOL force)
     return 0;
 }
 
+/* A connections file that is there but cannot be read (a folder, say) is a network that is down. */
 int WNetOpenEnum(int scope, int type, uint32_t usage, NETRESOURCE *nr, void **handle)
 {
+    char path[4096];
+    struct stat st;
+    connections_path(path, sizeof path);
+    if (stat(path, &st) == 0 && (!S_ISREG(st.st_mode) || access(path, R_OK) != 0)) return ERROR_NO_NETWORK;
     connections *c = malloc(sizeof *c);
     read_connections(c);
     *handle = c;
