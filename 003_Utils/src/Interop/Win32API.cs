@@ -158,18 +158,11 @@ namespace Utils.Interop
         {
             IntPtr pidl;
             uint attributes;
-            if (SHParseDisplayName(path, IntPtr.Zero, out pidl, 0, out attributes) != 0 || pidl == IntPtr.Zero)
+            if (SHParseDisplayName(path, IntPtr.Zero, out pidl, 0, out attributes) != 0)
             {
                 return false;
             }
-            try
-            {
-                return SHOpenFolderAndSelectItemsNative(pidl, 0, IntPtr.Zero, flags) == 0;
-            }
-            finally
-            {
-                ILFree(pidl);
-            }
+            return OpenFolder(pidl, flags);
         }
 
         /// <summary>
@@ -177,7 +170,14 @@ namespace Utils.Interop
         /// </summary>
         public static bool SHOpenFolderAndSelectItems2(string path, int flags)
         {
-            IntPtr pidl = ILCreateFromPath(path);
+            return OpenFolder(ILCreateFromPath(path), flags);
+        }
+
+        /// <summary>
+        /// Opens a shell window on the ID list, which it then frees; false for none.
+        /// </summary>
+        private static bool OpenFolder(IntPtr pidl, int flags)
+        {
             if (pidl == IntPtr.Zero)
             {
                 return false;
