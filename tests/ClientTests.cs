@@ -184,7 +184,7 @@ namespace Tests
         /// </summary>
         static HttpListener Serve(out string host)
         {
-            int port = new Random().Next(20000, 40000);
+            int port = UtilsTests.FreePort();
             host = string.Format("http://localhost:{0}/", port);
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add(host);

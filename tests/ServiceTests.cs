@@ -18,7 +18,7 @@ namespace Tests
     public class ServerFixture : IDisposable
     {
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "svc" + Guid.NewGuid().ToString("N"));
-        public readonly int Port = FreePort();
+        public readonly int Port = UtilsTests.FreePort();
         public readonly string Remote = "HttpServiceTest" + Guid.NewGuid().ToString("N");
         public readonly byte[] Video = Enumerable.Range(0, 100000).Select(i => (byte)(i * 7)).ToArray();
         public readonly Server Server = new Server();
@@ -34,22 +34,13 @@ namespace Tests
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HandlerExample1.dll"), Path.Combine(Dir, "handlers", "HandlerExample1.dll"));
             HttpService.Properties.Settings.Default["HTTP_DIR"] = Dir;
             HttpService.Properties.Settings.Default["HTTP_PORT"] = Port;
-            HttpService.Properties.Settings.Default["HTTPS_PORT"] = FreePort();
+            HttpService.Properties.Settings.Default["HTTPS_PORT"] = UtilsTests.FreePort();
             Utils.Properties.Settings.Default["SERVICE_REMOTE_NAME"] = Remote;
             Server.Start();
             for (int i = 0; i < 100 && Get("/").Status != 200; i++)
             {
                 Thread.Sleep(100);
             }
-        }
-
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
 
         public Reply Get(string url, Action<HttpWebRequest> setup = null)
