@@ -196,11 +196,13 @@ namespace Utils
         {
             try
             {
-                RegistryKey regKey = Registry.ClassesRoot.OpenSubKey(ext, true);
-                string contentType = (string)regKey.GetValue("Content Type");
-                if (!string.IsNullOrEmpty(contentType))
+                using (RegistryKey regKey = Registry.ClassesRoot.OpenSubKey(ext))
                 {
-                    return contentType;
+                    string contentType = (string)regKey.GetValue("Content Type");
+                    if (!string.IsNullOrEmpty(contentType))
+                    {
+                        return contentType;
+                    }
                 }
             }
             catch { }
@@ -220,7 +222,7 @@ namespace Utils
                 case ".eot":
                     return "application/vnd.ms-fontobject";
                 case ".js":
-                    return "application/json";
+                    return "text/javascript";
                 default:
                     return "text/html";
             }
@@ -286,6 +288,7 @@ namespace Utils
 
         public static void ToConsole(EventLogEntryType logType, string format, params object[] arg)
         {
+            lock (_syncConsole)
             try
             {
 
@@ -440,8 +443,10 @@ namespace Utils
         {
             try
             {
-                Process p = Process.Start(info);
-                return true;
+                using (Process p = Process.Start(info))
+                {
+                    return true;
+                }
             }
             catch (Exception e)
             {

@@ -342,7 +342,7 @@ namespace Utils
         }
 
         /// <summary>
-        /// Grant access to the current certificate private key.
+        /// Grant the current account read access to the certificate private key.
         /// </summary>
         /// <param name="CN">Subject of the certificate.</param>
         public void GrantAccess(string CN)
@@ -364,8 +364,8 @@ namespace Utils
                 FileSecurity fs = fi.GetAccessControl();
 
                 fs.AddAccessRule(new FileSystemAccessRule(
-                    new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
-                    FileSystemRights.FullControl,
+                    WindowsIdentity.GetCurrent().User,
+                    FileSystemRights.Read,
                     AccessControlType.Allow));
 
                 fi.SetAccessControl(fs);

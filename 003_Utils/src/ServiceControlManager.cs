@@ -72,7 +72,8 @@ namespace Utils
         }
 
         /// <summary>
-        /// Writes an error message for the given service to the console.
+        /// Writes an error message for the given service to the console, unless errors are not to
+        /// be shown.
         /// </summary>
         /// <param name="servername">Name of the service; the type name is used when empty.</param>
         /// <param name="errormessage">The error message.</param>
@@ -80,7 +81,8 @@ namespace Utils
         {
             // When the service name is empty, the class name stands in, so the message still names
             // a source.
-            Helpers.ToConsole(EventLogEntryType.Information, "ServiceControlManager exception: Service - {0}, message - {1}", new object[] { !StringUtils.IsEmpty(servername) ? servername : this.GetType().Name, errormessage });
+            if (this.showError)
+                Helpers.ToConsole(EventLogEntryType.Error, "ServiceControlManager exception: Service - {0}, message - {1}", new object[] { !StringUtils.IsEmpty(servername) ? servername : this.GetType().Name, errormessage });
         }
 
         /// <summary>
@@ -185,6 +187,7 @@ namespace Utils
                 if (ret == 0)
                 {
                     this.PrintErrorMessage(serviceName, new Win32Exception(Marshal.GetLastWin32Error()).Message);
+                    return hasRestartConfigured;
                 }
 
                 SERVICE_FAILURE_ACTIONS info = (SERVICE_FAILURE_ACTIONS)
@@ -349,6 +352,8 @@ namespace Utils
                 int ret = Win32API.ChangeServiceConfig2(serviceHandle,
                     ServiceConfig2InfoLevel.SERVICE_CONFIG_DESCRIPTION,
                     pInfo);
+                // Frees the native copy of the description that StructureToPtr made.
+                Marshal.DestroyStructure(pInfo, typeof(SERVICE_DESCRIPTION));
 
                 if (ret == 0)
                 {

@@ -72,8 +72,8 @@ namespace Utils
 		#region serialize/deserialize
 		/// <summary>
 		/// Serializes with the runtime type of data, so data must not be null; that call sits
-		/// outside the try. Any error while writing is swallowed and can leave partial output in
-		/// fs.
+		/// outside the try. Any error while writing is thrown on to the caller, and fs may then
+		/// hold partial output.
 		/// </summary>
 		public static void XmlSerialize<T, T2>(Stream fs, T data, Type[] wellknown)
 			where T : new()
@@ -86,6 +86,7 @@ namespace Utils
 			}
 			catch
 			{
+				throw;
 			}
 		}
 
@@ -121,6 +122,7 @@ namespace Utils
 			}
 			catch
 			{
+				throw;
 			}
 		}
 
@@ -203,7 +205,7 @@ namespace Utils
 		public static string RemoveEndOfStr(string data)
 		{
 			int len = 0;
-			for (int i = data.Length - 1; i > 0; i--)
+			for (int i = data.Length - 1; i >= 0; i--)
 			{
 				if (data[i] == '\0')
 				{

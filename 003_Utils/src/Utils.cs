@@ -107,7 +107,7 @@ namespace Utils
                         Object propValue = pi.GetValue(iForm, null);
                         // if argument is not a COM type, then convert it to a string and
                         // use it as a parameter.
-                        if (!Marshal.IsComObject(propValue))
+                        if (propValue != null && !Marshal.IsComObject(propValue))
                         {
                             parameters.Add(propValue.ToString());
                         }
@@ -164,7 +164,7 @@ namespace Utils
 
                     foreach (PropertyInfo pi in swProps)
                     {
-                        return pi.GetValue(iForm, null).ToString();
+                        return Convert.ToString(pi.GetValue(iForm, null));
                     }
                 }
             }
@@ -211,6 +211,11 @@ namespace Utils
             }
             catch(System.Exception ex)
             {
+                WebException wex = ex as WebException;
+                if (wex != null && wex.Response != null)
+                {
+                    wex.Response.Close();
+                }
                 Helpers.ToConsole(EventLogEntryType.Error, "VerifyConnection throws exception: {0}", ex.Message);
                 return false;
             }
