@@ -111,6 +111,11 @@ namespace Tests
                     Assert.Equal(direction, start.AnimationDirection);
                     Assert.Equal(new System.Drawing.Point(x, y), start.Location);
                 }
+                using (MonitorsInfo monitors = new MonitorsInfo())
+                {
+                    Utils.Interop.RECT desktop = monitors.CalculateUnitedDesktop();
+                    Assert.Equal(new[] { 0, 0, 1024, 768 }, new[] { desktop.left, desktop.top, desktop.right, desktop.bottom });
+                }
                 Assert.Equal(wndPosition, new ExternalObject(null).WndPosition);
             }
             finally
@@ -226,17 +231,30 @@ namespace Tests
                 xhr.send();
                 Assert.Equal(200, xhr.status);
                 Assert.Equal("GET  cookie=none", xhr.responseText);
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
                 Assert.Equal("text/plain", xhr.getResponseHeader("Content-Type"));
                 Assert.Single(onload.Calls);
 
-                // Asynchronous POST: the body goes out, the session cookie goes back
+                // Asynchronous POST: the body goes out, the session cookie goes back; the reads of the
+                // reply end inside its two-byte characters
+                string body = "a=" + new string('\u00e9', 3000);
                 ScriptCallback onreadystatechange = new ScriptCallback();
                 xhr.open("POST", "page", true);
                 xhr.addEventListener("onreadystatechange", onreadystatechange);
-                xhr.send("a=1");
+                xhr.send(body);
                 Assert.True(onreadystatechange.Called.WaitOne(10000));
                 Assert.Equal(200, xhr.status);
-                Assert.Equal("POST a=1 cookie=s1", xhr.responseText);
+                Assert.Equal("POST " + body + " cookie=s1", xhr.responseText);
+
+                // A request made by constructor() is the script's to keep
+                object made = xhr.constructor();
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                XMLHttpRequest other = Assert.IsType<XMLHttpRequest>(made);
+                other.open("GET", "page", false);
+                other.send();
+                Assert.Equal(200, other.status);
             }
             finally
             {
@@ -259,7 +277,8 @@ namespace Tests
                 xhr.open("GET", "page", false);
                 Assert.Throws<InvalidOperationException>(() => xhr.status);
 
-                // A 400 from the server calls onerror with the reason, then onload with false
+                // A 400 from the server calls onerror with the reason, then onload with false, and
+                // its status and text reach the script
                 ScriptCallback onerror = new ScriptCallback(), onload = new ScriptCallback();
                 xhr.open("GET", "missing", false);
                 xhr.onerror = onerror;
@@ -268,6 +287,8 @@ namespace Tests
                 Assert.Contains("400", (string)Assert.Single(onerror.Calls)[0]);
                 Assert.Equal(false, Assert.Single(onload.Calls)[0]);
                 Assert.Equal(4, xhr.readyState);
+                Assert.Equal(400, xhr.status);
+                Assert.StartsWith("GET  cookie=", xhr.responseText);
             }
             finally
             {

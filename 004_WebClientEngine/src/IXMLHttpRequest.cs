@@ -43,6 +43,6 @@ namespace WebClientEngine
         void overrideMimeType(string mime);
         bool dispatchEvent(string type);
         bool withCredentials { get; set; }
-        WeakReference constructor();
+        XMLHttpRequest constructor();
     }
 }

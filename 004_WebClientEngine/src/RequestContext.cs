@@ -23,10 +23,12 @@ namespace WebClientEngine
     }
 
     /// <summary>
-    /// State of an asynchronous response read: the response stream is read into Buffer.
+    /// State of an asynchronous response read: the response stream is read into Buffer, and
+    /// Decoder keeps a character split between two reads.
     /// </summary>
     internal class ResponseContext : RequestContext
     {
         public HttpWebResponse Response = null;
+        public System.Text.Decoder Decoder = System.Text.Encoding.UTF8.GetDecoder();
     }
 }

@@ -35,7 +35,7 @@ namespace WebClientEngine
         private HttpWebRequest _request = null;
         private ScriptEventDelegate _scriptEvents = null;
         private bool _isAsync = true;
-        private WeakReference _allresponseheaders = null;
+        private WebHeaderCollection _allresponseheaders = null;
         private int _statuscode = 0;
         private string _statustext = null;
         private StringBuilder _responseText = new StringBuilder();
@@ -66,14 +66,14 @@ namespace WebClientEngine
 
         #region IXMLHttpRequest members
 
-        public WeakReference constructor()
+        public XMLHttpRequest constructor()
         {
 
             // Trim the working set of the current process before creating a new instance.
             
             Utils.Interop.Win32API.SetProcessWorkingSetSize(System.Diagnostics.Process.GetCurrentProcess().Handle, -1, -1);
             System.GC.Collect(100, System.GCCollectionMode.Forced);
-            return new WeakReference(new XMLHttpRequest(_host));
+            return new XMLHttpRequest(_host);
         }
 
         // Event handler attribute, triggered by single event defined in XMLHttpRequestEventTarget
@@ -298,7 +298,7 @@ namespace WebClientEngine
                 {
                     if (_readyState == (int)ReadyState.COMPLETED)
                     {
-                        return Encoding.ASCII.GetBytes(_responseText.ToString());
+                        return Encoding.UTF8.GetBytes(_responseText.ToString());
                     }
                     else
                         throw new InvalidOperationException("Getting response body is forbidden at current ReadyState");
@@ -501,7 +501,7 @@ namespace WebClientEngine
                 if (_readyState == (int)ReadyState.LOADED || _readyState == (int)ReadyState.INTERACTIVE || _readyState == (int)ReadyState.COMPLETED)
                 {
                     if (_allresponseheaders != null)
-                        return Encoding.UTF8.GetString(((WebHeaderCollection)_allresponseheaders.Target).ToByteArray());
+                        return Encoding.UTF8.GetString(_allresponseheaders.ToByteArray());
                     else
                         return string.Empty;
                 }
@@ -537,7 +537,7 @@ namespace WebClientEngine
                 if (_readyState == (int)ReadyState.LOADED || _readyState == (int)ReadyState.INTERACTIVE || _readyState == (int)ReadyState.COMPLETED)
                 {
                     if (_allresponseheaders != null)
-                        return ((WebHeaderCollection)_allresponseheaders.Target).Get(header);
+                        return _allresponseheaders.Get(header);
                     else
                         return string.Empty;
                 }
@@ -675,7 +675,7 @@ namespace WebClientEngine
             //Retrieve combined status from the XMLHttpRequest instance
             _statuscode = (int)rs.StatusCode;
             _statustext = rs.StatusDescription;
-            _allresponseheaders = new WeakReference(rs.Headers);
+            _allresponseheaders = rs.Headers;
             
             using (StreamReader ss = new StreamReader(rs.GetResponseStream()))
             {
@@ -913,14 +913,15 @@ namespace WebClientEngine
                 len = rc.InStream.EndRead(rs);
                 if (len > 0)
                 {
-                    _responseText.Append(Encoding.UTF8.GetString(rc.Buffer, 0, len));
+                    char[] chars = new char[Encoding.UTF8.GetMaxCharCount(len)];
+                    _responseText.Append(chars, 0, rc.Decoder.GetChars(rc.Buffer, 0, len, chars, 0));
                     rc.CleanupBuffer();
                     rc.InStream.BeginRead(rc.Buffer, 0, rc.Buffer.Length, new AsyncCallback(readAsync), rc); 
                     return;
                 }
                 _statuscode = (int)rc.Response.StatusCode;
                 _statustext = rc.Response.StatusDescription;
-                _allresponseheaders = new WeakReference(rc.Response.Headers);
+                _allresponseheaders = rc.Response.Headers;
                 System.Console.WriteLine(string.Format("XMLHttpRequest.readAsync - {0}, result Length - {1}, Out", rc.Response.ResponseUri.OriginalString, _responseText.ToString().Length));
                 Helpers.ToConsole("XMLHttpRequest.readAsync - {0}, result Length - {1}, Out", rc.Response.ResponseUri.OriginalString, _responseText.ToString().Length);
                 _readyState = (int)ReadyState.COMPLETED;
@@ -962,6 +963,14 @@ namespace WebClientEngine
 
         private void webExceptionHandler(WebException e)
         {
+            // An error status still carries a response: its status, headers and text reach the script
+            using (HttpWebResponse rs = e.Response as HttpWebResponse)
+            {
+                if (rs != null)
+                {
+                    response(rs);
+                }
+            }
             _readyState = (int)ReadyState.COMPLETED;
             if (e.Status == WebExceptionStatus.Timeout)
             {

@@ -24,7 +24,7 @@ namespace WebClientEngine.Remoting {
             System.Collections.IDictionary props = new System.Collections.Hashtable();
             props["name"] = Guid.NewGuid().ToString().Replace("-", "");
             props["portName"] = Guid.NewGuid().ToString().Replace("-", "");
-            props["typeFilterLevel"] = "Full";
+            props["typeFilterLevel"] = "Low";
             props["authorizedGroup"] = everyone.Value;
             props["exclusiveAddressUse"] = false;
             props["clientConnectionLimit"] = 100;

@@ -116,6 +116,8 @@ namespace WebClientEngine.UI
                         // Attaches the filter for this dialog, so InvalidDirectories takes effect
                         // as the tree is browsed.
                         folderFilterSite.SetFilter(new FolderBrowserDialogFilter(this));
+                        Marshal.ReleaseComObject(folderFilterSite);
+                        Marshal.Release(iUnk);
                         break;
                     }
                 default:
@@ -274,8 +276,8 @@ namespace WebClientEngine.UI
         }
 
         /// <summary>
-        /// Setting this replaces the stored ID list without freeing the old one; Reset and Dispose
-        /// will later free whatever value was assigned.
+        /// Setting this frees the stored ID list and keeps the new one; Reset and Dispose will
+        /// later free whatever value was assigned.
         /// </summary>
         public IntPtr RootFolder
         {
@@ -285,6 +287,12 @@ namespace WebClientEngine.UI
             }
             set
             {
+                if (_rootFolder != IntPtr.Zero && _rootFolder != value)
+                {
+                    IMalloc malloc = Win32API.GetMalloc();
+                    malloc.Free(_rootFolder);
+                    Marshal.ReleaseComObject(malloc);
+                }
                 _rootFolder = value;
             }
         }

@@ -47,11 +47,11 @@ namespace WebClientEngine.UI
         }
 
         /// <summary>
-        /// Entries are appended to the existing list and it is not cleared first. Each call
-        /// therefore adds every monitor again.
+        /// The list is cleared first, so each call leaves one entry per current monitor.
         /// </summary>
         public void UpdateInfo()
         {
+            this._monitors.Clear();
             // The local keeps the delegate reachable while the callbacks run. The enumeration ends
             // before EnumDisplayMonitors returns.
             MonitorEnumDelegate monitorDeleg = new MonitorEnumDelegate(this.MonitorEnum);
@@ -65,8 +65,10 @@ namespace WebClientEngine.UI
             RECT rect = new RECT();
             foreach(var info in _monitors)
             {
-                rect.left = rect.left + info.monitor.left;
-                rect.top = Math.Max(rect.top, info.monitor.top);
+                rect.left = Math.Min(rect.left, info.monitor.left);
+                rect.top = Math.Min(rect.top, info.monitor.top);
+                rect.right = Math.Max(rect.right, info.monitor.right);
+                rect.bottom = Math.Max(rect.bottom, info.monitor.bottom);
             }
 
             return rect;

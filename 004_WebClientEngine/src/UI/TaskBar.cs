@@ -136,8 +136,8 @@ namespace WebClientEngine.UI
             // If no monitor matches, uEdge keeps its default value of 0, which is ABE_LEFT.
             if (m.HasValue)
             {
-                // Any rectangle starting below the screen's top row is taken as bottom-docked.
-                if (_appBar.rc.top > 0)
+                // Any rectangle starting below its monitor's top row is taken as bottom-docked.
+                if (_appBar.rc.top > m.Value.monitor.top)
                 {
                     _appBar.uEdge = ABEdge.ABE_BOTTOM;
                 }
@@ -145,7 +145,7 @@ namespace WebClientEngine.UI
                 {
                     _appBar.uEdge = ABEdge.ABE_RIGHT;
                 }
-                else if (_appBar.rc.left - _absoluteX == 0 && _appBar.rc.top == 0 && m.Value.monitor.bottom == _appBar.rc.bottom)
+                else if (_appBar.rc.left - _absoluteX == 0 && _appBar.rc.top == m.Value.monitor.top && m.Value.monitor.bottom == _appBar.rc.bottom)
                 {
                     _appBar.uEdge = ABEdge.ABE_LEFT;
                 }
@@ -158,14 +158,14 @@ namespace WebClientEngine.UI
 
         
         /// <summary>
-        /// Returns the first monitor whose right edge lies past the taskbar's left edge, so monitor
-        /// order matters.
+        /// Returns the first monitor whose right edge lies past the taskbar's left edge and whose
+        /// rows hold the taskbar's top edge, so monitor order matters.
         /// </summary>
         protected MonitorInfo? GetMonitor()
         {
             foreach (var mInfo in _mInfos.Infos)
             {
-                if (mInfo.monitor.right > _appBar.rc.left)
+                if (mInfo.monitor.right > _appBar.rc.left && mInfo.monitor.top <= _appBar.rc.top && _appBar.rc.top < mInfo.monitor.bottom)
                 {
                     // This offsets left for CalculateDirection. For example, a taskbar at left
                     // 1920 on a monitor starting at 1920 gives 0.

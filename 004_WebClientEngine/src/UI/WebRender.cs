@@ -140,7 +140,10 @@ uCommand, uint dwData, tagPOINT ptMouse, Object pDispatchObjectHit)
                 ControlStyles.StandardDoubleClick |
                 ControlStyles.AllPaintingInWmPaint |
                 ControlStyles.OptimizedDoubleBuffer, true);
-            InvokePaintBackground(this, new PaintEventArgs(CreateGraphics(), ClientRectangle));
+            using (System.Drawing.Graphics graphics = CreateGraphics())
+            {
+                InvokePaintBackground(this, new PaintEventArgs(graphics, ClientRectangle));
+            }
         }
         /// <summary>
         /// Raised when a child window of the browser is destroyed.
