@@ -217,6 +217,28 @@ namespace Tests
         }
     }
 
+    public class ServerLifetimeTests
+    {
+        [Fact]
+        public void StopRightAfterStartEndsTheWorker()
+        {
+            HttpService.Properties.Settings.Default["HTTP_PORT"] = UtilsTests.FreePort();
+            HttpService.Properties.Settings.Default["HTTPS_PORT"] = UtilsTests.FreePort();
+            Utils.Properties.Settings.Default["SERVICE_REMOTE_NAME"] = "HttpServiceTest" + Guid.NewGuid().ToString("N");
+            var server = new Server();
+            Thread worker = server.Start();
+            server.Stop();
+            try
+            {
+                Assert.True(worker.Join(20000));
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+    }
+
     public class InstallerTests
     {
         [Fact]

@@ -100,6 +100,9 @@ namespace HttpService
         /// </summary>
         public virtual Thread Start()
         {
+            // set stop flag before the worker runs, so a Stop right after Start is not undone
+            _stopServer.Reset();
+
             _worker = new Thread(() =>
             {
                 ServiceSettings.InitializeLog(Settings.Default.SERVICE_NAME);
@@ -124,9 +127,6 @@ namespace HttpService
 
                 // set worker as running
                 _locker.IsLocked = false;
-
-                // set stop flag
-                _stopServer.Reset();
 
                 // try listen on configured port 
                 using (HttpListener l = new HttpListener())

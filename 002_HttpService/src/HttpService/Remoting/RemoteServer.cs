@@ -64,9 +64,9 @@ namespace HttpService.Remoting {
 
         public void Stop() {
             try {
-                //Unmarshal?
+                //Unpublish
                 if (_internalRef != null) {
-                    RemotingServices.Unmarshal(_internalRef);
+                    RemotingServices.Disconnect(this);
                     _internalRef = null;
                 }
 

@@ -58,10 +58,12 @@ namespace HttpService.Utils
         /// </summary>
         public string CreateSessionID()
         {
-            RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider();
-            byte[] btime = new byte[sessionIdLen];
-            rng.GetBytes(btime);
-            return global::Utils.StringUtils.FromByteArrayToX2(btime); 
+            using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider())
+            {
+                byte[] btime = new byte[sessionIdLen];
+                rng.GetBytes(btime);
+                return global::Utils.StringUtils.FromByteArrayToX2(btime);
+            }
         }
 
         /// <summary>
@@ -84,9 +86,9 @@ namespace HttpService.Utils
         /// <param name="session">Unique session id</param>
         public void RemoveSession(string session)
         {
-            if (sessions.ContainsKey(session))
+            lock (syncObject)
             {
-                lock (syncObject)
+                if (sessions.ContainsKey(session))
                 {
                     sessions.Remove(session);
                 }
@@ -101,26 +103,33 @@ namespace HttpService.Utils
         /// <returns>true indien sessie bestaat</returns>
         public bool UpdateSession(string session, long timestamp)
         {
-            if (sessions.ContainsKey(session))
+            lock (syncObject)
             {
-                return ValidateSession(session, timestamp);
+                if (sessions.ContainsKey(session))
+                {
+                    return ValidateSession(session, timestamp);
+                }
+                else
+                    return false;
             }
-            else
-                return false;
         }
 
         public bool ValidateSessions()
         {
             bool IsOne = false;
             // Iterates over a copy because ValidateSession removes expired entries, and removing
-            // from the dictionary being enumerated would throw InvalidOperationException.
-            Dictionary<string, long> tempSessions = new Dictionary<string, long>(sessions);
-
-            foreach (KeyValuePair<string, long> kv in tempSessions)
+            // from the dictionary being enumerated would throw InvalidOperationException. The lock
+            // keeps request threads out until the pass is done.
+            lock (syncObject)
             {
-                if (!ValidateSession(kv.Key, kv.Value))
+                Dictionary<string, long> tempSessions = new Dictionary<string, long>(sessions);
+
+                foreach (KeyValuePair<string, long> kv in tempSessions)
                 {
-                    IsOne = true;
+                    if (!ValidateSession(kv.Key, kv.Value))
+                    {
+                        IsOne = true;
+                    }
                 }
             }
 
@@ -144,8 +153,8 @@ namespace HttpService.Utils
 
         private bool ValidateSession(string session, long timestamp)
         {
-            // Throws KeyNotFoundException for an unknown id, which is why UpdateSession checks
-            // ContainsKey first.
+            // Throws KeyNotFoundException for an unknown id, which is why callers check ContainsKey,
+            // or take the ids from a copy, under the lock first.
             long prevTimestamp = sessions[session];
             DateTime prevStamp = new DateTime(prevTimestamp);            
             // An entry expires once its stored ticks fall before local DateTime.Now. Otherwise it
