@@ -20,6 +20,7 @@ namespace Tests
     {
         public readonly List<object[]> Calls = new List<object[]>();
         public readonly ManualResetEvent Called = new ManualResetEvent(false);
+        public Exception Throws;
 
         public void Call(params object[] args)
         {
@@ -28,6 +29,7 @@ namespace Tests
                 Calls.Add(args ?? new object[0]);
             }
             Called.Set();
+            if (Throws != null) throw Throws;
         }
     }
 
@@ -168,9 +170,11 @@ namespace Tests
                 storage.setItem("kept", "1");
                 storage.setItem("gone", "2");
                 storage.removeItem("gone");
+                storage.setItem("large", new string('+', 70000));
 
                 LocalStorage next = new LocalStorage();
                 Assert.Equal("x\ny=z", next.getItem("a=b"));
+                Assert.Equal(new string('+', 70000), next.getItem("large"));
                 Assert.Equal("1", next.getItem("kept"));
                 Assert.Null(next.getItem("gone"));
                 next.clear();
@@ -247,6 +251,13 @@ namespace Tests
                 Assert.Equal(200, xhr.status);
                 Assert.Equal("POST " + body + " cookie=s1", xhr.responseText);
 
+                // Its handlers end with it; a script may send undefined
+                SpinWait.SpinUntil(() => xhr.onreadystatechange == null, 5000);
+                xhr.open("GET", "page", false);
+                xhr.send(null);
+                Assert.Equal(200, xhr.status);
+                Assert.Single(onreadystatechange.Calls);
+
                 // A request made by constructor() is the script's to keep
                 object made = xhr.constructor();
                 GC.Collect();
@@ -289,6 +300,14 @@ namespace Tests
                 Assert.Equal(4, xhr.readyState);
                 Assert.Equal(400, xhr.status);
                 Assert.StartsWith("GET  cookie=", xhr.responseText);
+
+                // An error in a handler is reported; the request still completes and calls it once
+                ScriptCallback failing = new ScriptCallback { Throws = new Exception("script error") };
+                xhr.open("GET", "page", false);
+                xhr.onload = failing;
+                xhr.send();
+                Assert.Equal(200, xhr.status);
+                Assert.Single(failing.Calls);
             }
             finally
             {

@@ -27,10 +27,13 @@ namespace Tests
         {
             Directory.CreateDirectory(Path.Combine(Dir, "sub"));
             Directory.CreateDirectory(Path.Combine(Dir, "handlers"));
+            Directory.CreateDirectory(Path.Combine(Dir, "page"));
+            File.WriteAllText(Path.Combine(Dir, "page", "index.html"), "page");
             File.WriteAllText(Path.Combine(Dir, "index.html"), "home");
             File.WriteAllText(Path.Combine(Dir, "a.svg"), "<svg/>");
             File.WriteAllText(Dir + "2.txt", "outside");
             File.WriteAllBytes(Path.Combine(Dir, "v.mp4"), Video);
+            File.WriteAllBytes(Path.Combine(Dir, "V.MP4"), Video);
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HandlerExample1.dll"), Path.Combine(Dir, "handlers", "HandlerExample1.dll"));
             HttpService.Properties.Settings.Default["HTTP_DIR"] = Dir;
             HttpService.Properties.Settings.Default["HTTP_PORT"] = Port;
@@ -110,6 +113,7 @@ namespace Tests
             Assert.Equal("<svg/>", svg.Text);
             Assert.StartsWith("SessionId=abc123", svg.Headers["Set-Cookie"]);
             Assert.NotEqual(cookie, _f.Get("/").Headers["Set-Cookie"]);
+            Assert.Equal("page", _f.Get("/page").Text);
 
             // At start the service put a shortcut to its page on the desktop.
             string shortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Utils.Properties.Settings.Default.SERVICE_NAME + ".url");
@@ -157,7 +161,7 @@ namespace Tests
         [Fact]
         public void MediaServesByteRanges()
         {
-            var part = _f.Get("/v.mp4", r => r.AddRange(100, 199));
+            var part = _f.Get("/V.MP4", r => r.AddRange(100, 199));
             Assert.Equal(206, part.Status);
             Assert.Equal("bytes 100-199/100000", part.Headers["Content-Range"]);
             Assert.Equal("bytes", part.Headers["Accept-Ranges"]);
@@ -170,6 +174,28 @@ namespace Tests
             var whole = _f.Get("/v.mp4");
             Assert.Equal(200, whole.Status);
             Assert.Equal(_f.Video, whole.Body);
+        }
+
+        [Fact]
+        public void FilesOverTwoGigabytesAreNotCutShort()
+        {
+            foreach (string name in new[] { "big.bin", "big.mp4" })
+            {
+                using (var file = File.Create(Path.Combine(_f.Dir, name)))
+                {
+                    file.SetLength(2200L << 20);
+                }
+                using (var tcp = new TcpClient("localhost", _f.Port) { ReceiveTimeout = 20000 })
+                {
+                    var s = tcp.GetStream();
+                    byte[] req = Encoding.ASCII.GetBytes("GET /" + name + " HTTP/1.0\r\nHost: localhost\r\n\r\n");
+                    s.Write(req, 0, req.Length);
+                    byte[] reply = new byte[100000];
+                    int total = 0, n;
+                    while (total < reply.Length && (n = s.Read(reply, total, reply.Length - total)) > 0) total += n;
+                    Assert.Equal(reply.Length, total);
+                }
+            }
         }
 
         [Fact]

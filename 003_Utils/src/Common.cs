@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Reflection;
 using System.Threading;
 
@@ -123,9 +124,17 @@ namespace Utils
                 }
                 callbacks = list.ToArray();
             }
+            // An error in one script function is reported, as the browser reports it, and the caller goes on
             foreach (object callback in callbacks)
             {
-                callback.GetType().InvokeMember(string.Empty, BindingFlags.InvokeMethod, null, callback, args);
+                try
+                {
+                    callback.GetType().InvokeMember(string.Empty, BindingFlags.InvokeMethod, null, callback, args);
+                }
+                catch (Exception e)
+                {
+                    Helpers.ToConsole(EventLogEntryType.Error, "ScriptEventDelegate.TriggerEvent, {0}: {1}", eventId, e.GetBaseException().Message);
+                }
             }
         }
 

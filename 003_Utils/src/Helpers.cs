@@ -230,7 +230,7 @@ namespace Utils
 
         public static string GetSeekingType(string fileExt)
         {
-            switch (fileExt)
+            switch (fileExt.ToLower())
             {
                 case ".mp4":
                     return "client";

@@ -94,7 +94,7 @@ namespace Utils
         protected string[] GetParameters(Object optionalParams)
         {
             List<string> parameters = new List<string>();
-            if (Marshal.IsComObject(optionalParams))
+            if (optionalParams != null && Marshal.IsComObject(optionalParams))
             {
                 IReflect iForm = optionalParams as IReflect;
                 PropertyInfo[] swProps = null;
@@ -116,7 +116,7 @@ namespace Utils
             }
             else
             {
-                if (!(optionalParams is System.Reflection.Missing))
+                if (optionalParams != null && !(optionalParams is System.Reflection.Missing))
                 {
                     parameters.Add(optionalParams.ToString());
                 }
@@ -127,7 +127,7 @@ namespace Utils
 
         protected bool GetBoolean(Object prms)
         {
-            if (Marshal.IsComObject(prms))
+            if (prms != null && Marshal.IsComObject(prms))
             {
                 IReflect iForm = prms as IReflect;
                 PropertyInfo[] swProps = null;
@@ -143,7 +143,7 @@ namespace Utils
             }
             else
             {
-                if (!(prms is System.Reflection.Missing))
+                if (prms != null && !(prms is System.Reflection.Missing))
                 {
                     return Convert.ToBoolean(prms);
                 }
@@ -154,7 +154,7 @@ namespace Utils
 
         protected string GetString(Object prms)
         {
-            if (Marshal.IsComObject(prms))
+            if (prms != null && Marshal.IsComObject(prms))
             {
                 IReflect iForm = prms as IReflect;
                 PropertyInfo[] swProps = null;
@@ -170,7 +170,7 @@ namespace Utils
             }
             else
             {
-                if (!(prms is System.Reflection.Missing))
+                if (prms != null && !(prms is System.Reflection.Missing))
                 {
                     return prms.ToString();
                 }
@@ -181,7 +181,7 @@ namespace Utils
 
         protected void ReleaseComObject(object obj)
         {
-            if (Marshal.IsComObject(obj))
+            if (obj != null && Marshal.IsComObject(obj))
             {
                 Marshal.ReleaseComObject(obj);
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 
 namespace WebClientEngine
 {
@@ -75,7 +76,7 @@ namespace WebClientEngine
                             string[] pair = line.Split('=');
                             if (pair.Length == 2)
                             {
-                                _items[Uri.UnescapeDataString(pair[0])] = Uri.UnescapeDataString(pair[1]);
+                                _items[WebUtility.UrlDecode(pair[0])] = WebUtility.UrlDecode(pair[1]);
                             }
                         }
                     }
@@ -89,7 +90,7 @@ namespace WebClientEngine
             List<string> lines = new List<string>();
             foreach (KeyValuePair<string, string> item in _items)
             {
-                lines.Add(Uri.EscapeDataString(item.Key) + "=" + Uri.EscapeDataString(item.Value ?? string.Empty));
+                lines.Add(WebUtility.UrlEncode(item.Key) + "=" + WebUtility.UrlEncode(item.Value ?? string.Empty));
             }
             Directory.CreateDirectory(Path.GetDirectoryName(StorageFile));
             File.WriteAllLines(StorageFile, lines.ToArray());

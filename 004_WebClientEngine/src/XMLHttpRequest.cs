@@ -932,6 +932,8 @@ namespace WebClientEngine
                         () => { _scriptEvents.TriggerEvent("onreadystatechange", null); _scriptEvents.TriggerEvent("onload", null); return null; }));
                 }
                 rc.InStream.Close(); rc.Response.Close();
+                _request = null;
+                cleanupEvents();
             }
             catch (WebException e)
             {

@@ -80,10 +80,10 @@ namespace HttpService
                 if (Directory.Exists(path))
                 {
                     // Since the request was a directory, default to the devault file.
-                    if (File.Exists(path + DefaultPage))
+                    if (File.Exists(Path.Combine(path, DefaultPage)))
                     {
                         // We got the path in system format if requested is a dir", use of default.htm
-                        path += DefaultPage;
+                        path = Path.Combine(path, DefaultPage);
                     }
                     else
                     {
@@ -304,10 +304,10 @@ namespace HttpService
                     var len = httpContext.Context.Response.ContentLength64;
 
                     // Uses the estimate when the length is 0, or when the length exceeds a
-                    // positive estimate; otherwise the whole body. For example, len 100000 with
-                    // estimate 8192 gives 8192, and len 500 gives 500. A result of 0 falls back to
-                    // 32768.
-                    var bufferSize = (len == 0 || (len > speed && speed > 0)) ? speed : (int)len;
+                    // positive estimate; otherwise the whole body, at most 32768. For example, len
+                    // 100000 with estimate 8192 gives 8192, and len 500 gives 500. A result of 0
+                    // falls back to 32768.
+                    var bufferSize = (len == 0 || (len > speed && speed > 0)) ? speed : (int)Math.Min(len, 32768);
                     httpContext.InitBuffer(bufferSize == 0 ? 32768 : bufferSize);
 
                     httpContext.OutStream.BeginRead(httpContext.Buffer, 0, httpContext.Buffer.Length, copyToAsync, httpContext);
@@ -399,10 +399,10 @@ namespace HttpService
                     var speed = _overallStats[ctx.GetUniqueKeyPerRequest].GetEstimatedBufferSize;
                     
                     // The next chunk is the estimate when it is nonzero and no larger than what
-                    // remains, otherwise the remainder. For example, remaining 3000 with estimate
-                    // 8192 gives 3000, and remaining 50000 gives 8192. A result of 0 falls back to
-                    // 32768.
-                    var bufferSize = (speed != 0 && speed <= remlen) ? speed : (int)remlen;
+                    // remains, otherwise the remainder, at most 32768. For example, remaining 3000
+                    // with estimate 8192 gives 3000, and remaining 50000 gives 8192. A result of 0
+                    // falls back to 32768.
+                    var bufferSize = (speed != 0 && speed <= remlen) ? speed : (int)Math.Min(remlen, 32768);
                     ctx.InitBuffer(bufferSize == 0 ? 32768 : bufferSize);
 
                     ctx.OutStream.BeginRead(ctx.Buffer, 0, ctx.Buffer.Length, copyToAsync, ctx);
