@@ -38,7 +38,14 @@ namespace WebClientEngine
             }
             _external = ExternalObject.Instance(_webRender, host, string.Empty);
             _external.Shutdown += (sender, e) => Close();
-            _external.WindowSizeChange += (sender, e) => ClientSize = new Size(e.Width, e.Height);
+            _external.WindowSizeChange += (sender, e) =>
+            {
+                // The new size keeps the window at the taskbar's corner
+                Point corner = new Point(Right, Bottom);
+                ClientSize = new Size(e.Width, e.Height);
+                Location = new Point(_animator.Direction == FormAnimator.AnimationDirection.Right ? Left : corner.X - Width,
+                    _animator.Direction == FormAnimator.AnimationDirection.Down ? Top : corner.Y - Height);
+            };
             _external.VisibleChange += (sender, e) => { if (e.IsVisible) Show(); else Hide(); };
             _external.OpenSpecialFolder += OnOpenSpecialFolder;
             _webRender.ObjectForScripting = _external;
