@@ -21,6 +21,7 @@ namespace Tests
         public readonly List<object[]> Calls = new List<object[]>();
         public readonly ManualResetEvent Called = new ManualResetEvent(false);
         public Exception Throws;
+        public Action Runs;
 
         public void Call(params object[] args)
         {
@@ -28,6 +29,7 @@ namespace Tests
             {
                 Calls.Add(args ?? new object[0]);
             }
+            if (Runs != null) Runs();
             Called.Set();
             if (Throws != null) throw Throws;
         }
@@ -241,18 +243,22 @@ namespace Tests
                 Assert.Single(onload.Calls);
 
                 // Asynchronous POST: the body goes out, the session cookie goes back; the reads of the
-                // reply end inside its two-byte characters
-                string body = "a=" + new string('\u00e9', 3000);
-                ScriptCallback onreadystatechange = new ScriptCallback();
+                // reply end inside its two-byte characters. Its handler sends the next request.
+                string body = "a=" + new string('\u00e9', 3000), posted = null;
+                ScriptCallback next = new ScriptCallback();
+                ScriptCallback onreadystatechange = new ScriptCallback
+                {
+                    Runs = () => { posted = xhr.responseText; xhr.open("GET", "page", true); xhr.onload = next; xhr.send(); }
+                };
                 xhr.open("POST", "page", true);
+                xhr.setRequestHeader("Content-type", "application/x-www-form-urlencoded");
                 xhr.addEventListener("onreadystatechange", onreadystatechange);
                 xhr.send(body);
-                Assert.True(onreadystatechange.Called.WaitOne(10000));
-                Assert.Equal(200, xhr.status);
-                Assert.Equal("POST " + body + " cookie=s1", xhr.responseText);
+                Assert.True(next.Called.WaitOne(10000));
+                Assert.Equal("POST " + body + " cookie=s1", posted);
+                Assert.Equal("GET  cookie=s1", xhr.responseText);
 
-                // Its handlers end with it; a script may send undefined
-                SpinWait.SpinUntil(() => xhr.onreadystatechange == null, 5000);
+                // Handlers end with their request; a script may send undefined
                 xhr.open("GET", "page", false);
                 xhr.send(null);
                 Assert.Equal(200, xhr.status);
@@ -308,6 +314,11 @@ namespace Tests
                 xhr.send();
                 Assert.Equal(200, xhr.status);
                 Assert.Single(failing.Calls);
+
+                // A request that reaches no server keeps no status of the one before
+                xhr.open("GET", "http://localhost:" + UtilsTests.FreePort() + "/page", false);
+                xhr.send();
+                Assert.Equal(0, xhr.status);
             }
             finally
             {

@@ -114,6 +114,7 @@ namespace Tests
             Assert.StartsWith("SessionId=abc123", svg.Headers["Set-Cookie"]);
             Assert.NotEqual(cookie, _f.Get("/").Headers["Set-Cookie"]);
             Assert.Equal("page", _f.Get("/page").Text);
+            Assert.Equal("/page/?a=1", _f.Get("/page?a=1", r => r.AllowAutoRedirect = false).Headers["Location"]);
 
             // At start the service put a shortcut to its page on the desktop.
             string shortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Utils.Properties.Settings.Default.SERVICE_NAME + ".url");

@@ -377,9 +377,10 @@ namespace WebClientEngine
                     System.Console.WriteLine(string.Format("XMLHttpRequest.open,  Cookies - {0}", Session.Instance.ToString()));// test only
                     Helpers.ToConsole("XMLHttpRequest.open,  Cookies - {0}", Session.Instance.ToString());// test only
                 }
-                // Set proper state; the text of an earlier request is dropped
+                // Set proper state; the status, headers and text of an earlier request are dropped
                 _readyState = (int)ReadyState.LOADING;
                 _responseText.Length = 0;
+                _statuscode = 0; _statustext = null; _allresponseheaders = null;
 
                 System.Console.WriteLine(string.Format("XMLHttpRequest.Open - {0}", u.OriginalString)); 
                 Helpers.ToConsole("XMLHttpRequest.Open - {0}", u.OriginalString);
@@ -451,7 +452,7 @@ namespace WebClientEngine
                 if (_readyState != (int)ReadyState.LOADING)
                     throw new InvalidOperationException("Setting request headers is not allowed at this ReadyState");
 
-                switch (header)
+                switch (System.Globalization.CultureInfo.InvariantCulture.TextInfo.ToTitleCase(header.ToLowerInvariant()))
                 {
                     case "Accept":
                         _request.Accept = value;
@@ -926,14 +927,17 @@ namespace WebClientEngine
                 Helpers.ToConsole("XMLHttpRequest.readAsync - {0}, result Length - {1}, Out", rc.Response.ResponseUri.OriginalString, _responseText.ToString().Length);
                 _readyState = (int)ReadyState.COMPLETED;
 
-                if (_scriptEvents != null)
+                // The finished request lets go of its handlers before they run, so that they may open and send the next one
+                ScriptEventDelegate events = _scriptEvents;
+                _scriptEvents = null;
+                _request = null;
+                if (events != null)
                 {
                     Helpers.Invoke(_host, new Invoker(
-                        () => { _scriptEvents.TriggerEvent("onreadystatechange", null); _scriptEvents.TriggerEvent("onload", null); return null; }));
+                        () => { events.TriggerEvent("onreadystatechange", null); events.TriggerEvent("onload", null); return null; }));
+                    events.Dispose();
                 }
                 rc.InStream.Close(); rc.Response.Close();
-                _request = null;
-                cleanupEvents();
             }
             catch (WebException e)
             {

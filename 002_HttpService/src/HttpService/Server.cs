@@ -79,11 +79,18 @@ namespace HttpService
 
                 if (Directory.Exists(path))
                 {
+                    // A folder asked for without its slash is sent to it, so that its page's relative links stay inside it.
+                    if (!url.EndsWith("\\"))
+                    {
+                        ctx.Response.Redirect(ctx.Request.Url.AbsolutePath + "/" + ctx.Request.Url.Query);
+                        Close(httpContext);
+                        return;
+                    }
                     // Since the request was a directory, default to the devault file.
-                    if (File.Exists(Path.Combine(path, DefaultPage)))
+                    if (File.Exists(path + DefaultPage))
                     {
                         // We got the path in system format if requested is a dir", use of default.htm
-                        path = Path.Combine(path, DefaultPage);
+                        path += DefaultPage;
                     }
                     else
                     {
