@@ -191,7 +191,8 @@ namespace Tests
 
         /// <summary>
         /// A local server standing for the service: it sets a session cookie unless the request
-        /// sends one, answers 400 for /missing and echoes the method, body and cookie otherwise.
+        /// sends one (and one for /api at /api/set), answers 400 for /missing, puts a byte order mark
+        /// before /bom's reply and echoes the method, body and cookie otherwise.
         /// </summary>
         static HttpListener Serve(out string host)
         {
@@ -212,9 +213,13 @@ namespace Tests
                     {
                         ctx.Response.AppendCookie(new Cookie("SessionId", "s1", "/"));
                     }
+                    if (ctx.Request.Url.AbsolutePath == "/api/set")
+                    {
+                        ctx.Response.AppendCookie(new Cookie("tok", "abc", "/api"));
+                    }
                     ctx.Response.StatusCode = ctx.Request.Url.AbsolutePath == "/missing" ? 400 : 200;
                     ctx.Response.ContentType = "text/plain";
-                    byte[] reply = Encoding.UTF8.GetBytes(ctx.Request.HttpMethod + " " + body + " cookie=" + (sent == null ? "none" : sent.Value));
+                    byte[] reply = Encoding.UTF8.GetBytes((ctx.Request.Url.AbsolutePath == "/bom" ? "\uFEFF" : "") + ctx.Request.HttpMethod + " " + body + " cookie=" + (sent == null ? "none" : sent.Value));
                     ctx.Response.OutputStream.Write(reply, 0, reply.Length);
                     ctx.Response.Close();
                 }
@@ -243,12 +248,13 @@ namespace Tests
                 Assert.Single(onload.Calls);
 
                 // Asynchronous POST: the body goes out, the session cookie goes back; the reads of the
-                // reply end inside its two-byte characters. Its handler sends the next request.
+                // reply end inside its two-byte characters. Its handler sends the next request, whose
+                // reply starts with a byte order mark.
                 string body = "a=" + new string('\u00e9', 3000), posted = null;
                 ScriptCallback next = new ScriptCallback();
                 ScriptCallback onreadystatechange = new ScriptCallback
                 {
-                    Runs = () => { posted = xhr.responseText; xhr.open("GET", "page", true); xhr.onload = next; xhr.send(); }
+                    Runs = () => { posted = xhr.responseText; xhr.open("GET", "bom", true); xhr.onload = next; xhr.send(); }
                 };
                 xhr.open("POST", "page", true);
                 xhr.setRequestHeader("Content-type", "application/x-www-form-urlencoded");
@@ -258,8 +264,12 @@ namespace Tests
                 Assert.Equal("POST " + body + " cookie=s1", posted);
                 Assert.Equal("GET  cookie=s1", xhr.responseText);
 
-                // Handlers end with their request; a script may send undefined
+                // Handlers end with their request; a script may send undefined. A cookie of another
+                // path stays behind, and If-Modified-Since is a header a script may set.
+                xhr.open("GET", "api/set", false);
+                xhr.send();
                 xhr.open("GET", "page", false);
+                xhr.setRequestHeader("If-Modified-Since", "Thu, 01 Jan 1970 00:00:00 GMT");
                 xhr.send(null);
                 Assert.Equal(200, xhr.status);
                 Assert.Single(onreadystatechange.Calls);
@@ -367,6 +377,11 @@ namespace Tests
                 ext.OpenLocalFolder(Path.GetTempPath());
                 Assert.True(opened.Called.WaitOne(10000));
                 Assert.Equal(Path.GetTempPath(), opened.Calls[1][0]);
+
+                // A folder that does not open fires no event and tells why
+                ext.OpenLocalFolder(Path.Combine(Path.GetTempPath(), "no such folder"));
+                Assert.True(SpinWait.SpinUntil(() => ext.GetLastError() != string.Empty, 10000));
+                Assert.Equal(2, opened.Calls.Count);
             }
             finally
             {

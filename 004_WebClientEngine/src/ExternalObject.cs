@@ -592,11 +592,16 @@ namespace WebClientEngine {
             using (Utils.ProcessImpersonation result = new Utils.ProcessImpersonation()) {
                 // Add result code
                 string message = string.Empty;
+                bool opened = false;
                 // Open the URL address and browse for the content on the remote machine
                 result.Impersonate(() => {
-                    Utils.Helpers.StartExplorer(address.ToString(), true, 0, out message);
+                    opened = Utils.Helpers.StartExplorer(address.ToString(), true, 0, out message);
                     return null;
                 });
+                if (!opened) {
+                    _lastError = message;
+                    return;
+                }
             }
             // Fire OpenRemoteFolder event
             Utils.Helpers.Invoke(_host, new Utils.Invoker(() => {

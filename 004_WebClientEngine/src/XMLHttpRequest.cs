@@ -373,7 +373,7 @@ namespace WebClientEngine
                 _request.CookieContainer = new CookieContainer();
                 lock (Session.Instance.Cookies.SyncRoot)
                 {
-                    _request.CookieContainer.Add(u, Session.Instance.GetCookies(u.Host));
+                    _request.CookieContainer.Add(Session.Instance.GetCookies(u.Host));
                     System.Console.WriteLine(string.Format("XMLHttpRequest.open,  Cookies - {0}", Session.Instance.ToString()));// test only
                     Helpers.ToConsole("XMLHttpRequest.open,  Cookies - {0}", Session.Instance.ToString());// test only
                 }
@@ -473,6 +473,9 @@ namespace WebClientEngine
                         throw new Exception("These headers are set by the system");
                     case "Host":
                         throw new Exception("These headers are set by the system");
+                    case "If-Modified-Since":
+                        _request.IfModifiedSince = DateTime.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
+                        break;
                     case "Range":
                         throw new Exception("This header is set with AddRange");
                     case "Referer":
@@ -920,6 +923,9 @@ namespace WebClientEngine
                     rc.InStream.BeginRead(rc.Buffer, 0, rc.Buffer.Length, new AsyncCallback(readAsync), rc); 
                     return;
                 }
+                // A byte order mark is dropped, as the synchronous reader drops it
+                if (_responseText.Length > 0 && _responseText[0] == '\uFEFF')
+                    _responseText.Remove(0, 1);
                 _statuscode = (int)rc.Response.StatusCode;
                 _statustext = rc.Response.StatusDescription;
                 _allresponseheaders = rc.Response.Headers;
