@@ -103,6 +103,8 @@ namespace Tests
         [InlineData("top", FormAnimator.AnimationDirection.Down, 40, 1024, "up")]
         [InlineData("left", FormAnimator.AnimationDirection.Right, 768, 40, "left")]
         [InlineData("right", FormAnimator.AnimationDirection.Left, 768, 984, "right")]
+        [InlineData("hidden top", FormAnimator.AnimationDirection.Down, 2, 1024, "up")]
+        [InlineData("hidden left", FormAnimator.AnimationDirection.Right, 768, 2, "left")]
         public void StartPositionMovesAwayFromTheTaskbar(string edge, FormAnimator.AnimationDirection direction, int x, int y, string wndPosition)
         {
             Environment.SetEnvironmentVariable("WIN32_SCREEN", "1024x768");

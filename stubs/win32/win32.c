@@ -5,7 +5,8 @@
  *
  * Environment variables:
  *   WIN32_SCREEN       size of the one (primary) monitor, WIDTHxHEIGHT; default 1024x768
- *   WIN32_TASKBAR      edge the taskbar is docked to: bottom, top, left or right; default bottom
+ *   WIN32_TASKBAR      edge the taskbar is docked to: bottom, top, left or right; default bottom;
+ *                      "hidden top" and the like: auto-hidden, slid off the edge but for 2 pixels
  *   WIN32_CONNECTIONS  network connections file, one "share [local-name]" a line;
  *                      default $HOME/.win32-stub/connections (a folder there:
  *                      the network is down)
@@ -241,11 +242,13 @@ static void screen(RECT *mon, RECT *bar)
     int w = 1024, h = 768;
     const char *s = getenv("WIN32_SCREEN"), *e = getenv("WIN32_TASKBAR");
     if (s && sscanf(s, "%dx%d", &w, &h) != 2) { w = 1024; h = 768; }
+    int hide = e && !strncasecmp(e, "hidden ", 7) ? TASKBAR_SIZE - 2 : 0;
+    if (hide) e += 7;
     *mon = (RECT){ 0, 0, w, h };
-    if (e && !strcasecmp(e, "top")) *bar = (RECT){ 0, 0, w, TASKBAR_SIZE };
-    else if (e && !strcasecmp(e, "left")) *bar = (RECT){ 0, 0, TASKBAR_SIZE, h };
-    else if (e && !strcasecmp(e, "right")) *bar = (RECT){ w - TASKBAR_SIZE, 0, w, h };
-    else *bar = (RECT){ 0, h - TASKBAR_SIZE, w, h };
+    if (e && !strcasecmp(e, "top")) *bar = (RECT){ 0, -hide, w, TASKBAR_SIZE - hide };
+    else if (e && !strcasecmp(e, "left")) *bar = (RECT){ -hide, 0, TASKBAR_SIZE - hide, h };
+    else if (e && !strcasecmp(e, "right")) *bar = (RECT){ w - TASKBAR_SIZE + hide, 0, w + hide, h };
+    else *bar = (RECT){ 0, h - TASKBAR_SIZE + hide, w, h + hide };
 }
 
 void *FindWindow(const char *cls, const char *title)

@@ -145,7 +145,7 @@ namespace WebClientEngine.UI
                 {
                     _appBar.uEdge = ABEdge.ABE_RIGHT;
                 }
-                else if (_appBar.rc.left - _absoluteX == 0 && _appBar.rc.top == m.Value.monitor.top && m.Value.monitor.bottom == _appBar.rc.bottom)
+                else if (_appBar.rc.left - _absoluteX <= 0 && _appBar.rc.top == m.Value.monitor.top && m.Value.monitor.bottom == _appBar.rc.bottom)
                 {
                     _appBar.uEdge = ABEdge.ABE_LEFT;
                 }
@@ -159,13 +159,13 @@ namespace WebClientEngine.UI
         
         /// <summary>
         /// Returns the first monitor whose right edge lies past the taskbar's left edge and whose
-        /// rows hold the taskbar's top edge, so monitor order matters.
+        /// rows the taskbar reaches into, so monitor order matters.
         /// </summary>
         protected MonitorInfo? GetMonitor()
         {
             foreach (var mInfo in _mInfos.Infos)
             {
-                if (mInfo.monitor.right > _appBar.rc.left && mInfo.monitor.top <= _appBar.rc.top && _appBar.rc.top < mInfo.monitor.bottom)
+                if (mInfo.monitor.right > _appBar.rc.left && mInfo.monitor.top < _appBar.rc.bottom && _appBar.rc.top < mInfo.monitor.bottom)
                 {
                     // This offsets left for CalculateDirection. For example, a taskbar at left
                     // 1920 on a monitor starting at 1920 gives 0.
