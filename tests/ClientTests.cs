@@ -319,6 +319,16 @@ namespace Tests
                 Assert.Equal(400, xhr.status);
                 Assert.StartsWith("GET  cookie=", xhr.responseText);
 
+                // An asynchronous 400 whose onerror sends the next request: that request goes out,
+                // and only its own handler hears of it
+                ScriptCallback retried = new ScriptCallback();
+                xhr.open("GET", "missing", true);
+                xhr.onerror = new ScriptCallback { Runs = () => { xhr.open("GET", "page", true); xhr.onload = retried; xhr.send(); } };
+                xhr.send();
+                Assert.True(retried.Called.WaitOne(10000));
+                Assert.Equal(200, xhr.status);
+                Assert.Empty(Assert.Single(retried.Calls));
+
                 // An error in a handler is reported; the request still completes and calls it once
                 ScriptCallback failing = new ScriptCallback { Throws = new Exception("script error") };
                 xhr.open("GET", "page", false);

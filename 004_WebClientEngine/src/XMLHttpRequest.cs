@@ -714,16 +714,12 @@ namespace WebClientEngine
                 System.Console.WriteLine(string.Format("XMLHttpRequest.sendAsyncRequest, WebException {0}", e.Message));
                 Helpers.ToConsole("XMLHttpRequest.sendAsyncRequest, WebException {0}", e.Message); 
                 webExceptionHandler(e);
-                _request = null;
-                cleanupEvents();
             }
             catch (Exception e)
             {
                 System.Console.WriteLine(string.Format("XMLHttpRequest.sendAsyncRequest, Exception {0}", e.Message));
                 Helpers.ToConsole("XMLHttpRequest.sendAsyncRequest, Exception {0}", e.Message); 
                 exceptionHandler(e);
-                _request = null;
-                cleanupEvents();
             }
         }
 
@@ -746,8 +742,6 @@ namespace WebClientEngine
                     rq.OutStream.Close();
                 if (rq != null && rq.InStream != null )
                     rq.InStream.Close();
-                _request = null;
-                cleanupEvents();
             }
             catch (Exception e)
             {
@@ -758,8 +752,6 @@ namespace WebClientEngine
                     rq.OutStream.Close();
                 if (rq != null && rq.InStream != null)
                     rq.InStream.Close();
-                _request = null;
-                cleanupEvents();
             }
         }
 
@@ -791,8 +783,6 @@ namespace WebClientEngine
                     rq.OutStream.Close();
                     rq.InStream.Close();
                 }
-                _request = null;
-                cleanupEvents();
             }
             catch (Exception e)
             {
@@ -804,8 +794,6 @@ namespace WebClientEngine
                     rq.OutStream.Close();
                     rq.InStream.Close();
                 }
-                _request = null;
-                cleanupEvents();
             }
         }
 
@@ -835,8 +823,6 @@ namespace WebClientEngine
                     rq.OutStream.Close(); 
                     rq.InStream.Close(); 
                 }
-                _request = null;
-                cleanupEvents();
             }
             catch (Exception e)
             {
@@ -848,8 +834,6 @@ namespace WebClientEngine
                     rq.OutStream.Close(); 
                     rq.InStream.Close(); 
                 }
-                _request = null;
-                cleanupEvents();
             }
         }
 
@@ -886,8 +870,6 @@ namespace WebClientEngine
                     if (rc.Response != null)
                         rc.Response.Close();
                 }
-                _request = null;
-                cleanupEvents();
             }
             catch (Exception e)
             {
@@ -901,8 +883,6 @@ namespace WebClientEngine
                     if (rc.Response != null)
                         rc.Response.Close();
                 }
-                _request = null;
-                cleanupEvents();
             }
         }
 
@@ -955,8 +935,6 @@ namespace WebClientEngine
                     rc.InStream.Close(); 
                     rc.Response.Close(); 
                 }
-                _request = null;
-                cleanupEvents();
             }
             catch (Exception e)
             {
@@ -968,8 +946,6 @@ namespace WebClientEngine
                     rc.InStream.Close(); 
                     rc.Response.Close();
                 }
-                _request = null;
-                cleanupEvents();
             }
         }
 
@@ -984,34 +960,44 @@ namespace WebClientEngine
                 }
             }
             _readyState = (int)ReadyState.COMPLETED;
+
+            // The failed request lets go of its handlers before they run, so that they may open and send the next one
+            ScriptEventDelegate events = _scriptEvents;
+            _scriptEvents = null;
+            _request = null;
             if (e.Status == WebExceptionStatus.Timeout)
             {
-                if (_scriptEvents != null) Helpers.Invoke(_host, new Invoker(() => { _scriptEvents.TriggerEvent("ontimeout", new object[] { e.Message }); return null; }));
+                if (events != null) Helpers.Invoke(_host, new Invoker(() => { events.TriggerEvent("ontimeout", new object[] { e.Message }); return null; }));
             }
             else if (e.Status == WebExceptionStatus.RequestCanceled)
             {
-                if (_scriptEvents != null) Helpers.Invoke(_host, new Invoker(() => { _scriptEvents.TriggerEvent("onabort", new object[] { e.Message }); return null; }));
+                if (events != null) Helpers.Invoke(_host, new Invoker(() => { events.TriggerEvent("onabort", new object[] { e.Message }); return null; }));
             }
             else
             {
-                if (_scriptEvents != null) Helpers.Invoke(_host, new Invoker(() => { _scriptEvents.TriggerEvent("onerror", new object[] { e.Message }); return null; }));
+                if (events != null) Helpers.Invoke(_host, new Invoker(() => { events.TriggerEvent("onerror", new object[] { e.Message }); return null; }));
             }
-            if (_scriptEvents != null)
+            if (events != null)
             {
-                Helpers.Invoke(_host, new Invoker(() => { _scriptEvents.TriggerEvent("onreadystatechange", false); _scriptEvents.TriggerEvent("onload", false); return null; }));
+                Helpers.Invoke(_host, new Invoker(() => { events.TriggerEvent("onreadystatechange", false); events.TriggerEvent("onload", false); return null; }));
+                events.Dispose();
             }
         }
 
         private void exceptionHandler(Exception e)
         {
             _readyState = (int)ReadyState.COMPLETED;
-            if (_scriptEvents != null) Helpers.Invoke(_host, new Invoker(() =>
+            ScriptEventDelegate events = _scriptEvents;
+            _scriptEvents = null;
+            _request = null;
+            if (events != null) Helpers.Invoke(_host, new Invoker(() =>
                 {
-                    _scriptEvents.TriggerEvent("onerror", new object[] { e.Message });
-                    _scriptEvents.TriggerEvent("onreadystatechange", null);
-                    _scriptEvents.TriggerEvent("onload", null);
+                    events.TriggerEvent("onerror", new object[] { e.Message });
+                    events.TriggerEvent("onreadystatechange", null);
+                    events.TriggerEvent("onload", null);
                     return null;
                 }));
+            if (events != null) events.Dispose();
         }
 
         private void cleanupEvents()
