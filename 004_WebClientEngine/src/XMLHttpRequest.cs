@@ -913,10 +913,7 @@ namespace WebClientEngine
                 Helpers.ToConsole("XMLHttpRequest.readAsync - {0}, result Length - {1}, Out", rc.Response.ResponseUri.OriginalString, _responseText.ToString().Length);
                 _readyState = (int)ReadyState.COMPLETED;
 
-                // The finished request lets go of its handlers before they run, so that they may open and send the next one
-                ScriptEventDelegate events = _scriptEvents;
-                _scriptEvents = null;
-                _request = null;
+                ScriptEventDelegate events = detachEvents();
                 if (events != null)
                 {
                     Helpers.Invoke(_host, new Invoker(
@@ -961,10 +958,7 @@ namespace WebClientEngine
             }
             _readyState = (int)ReadyState.COMPLETED;
 
-            // The failed request lets go of its handlers before they run, so that they may open and send the next one
-            ScriptEventDelegate events = _scriptEvents;
-            _scriptEvents = null;
-            _request = null;
+            ScriptEventDelegate events = detachEvents();
             if (e.Status == WebExceptionStatus.Timeout)
             {
                 if (events != null) Helpers.Invoke(_host, new Invoker(() => { events.TriggerEvent("ontimeout", new object[] { e.Message }); return null; }));
@@ -987,9 +981,7 @@ namespace WebClientEngine
         private void exceptionHandler(Exception e)
         {
             _readyState = (int)ReadyState.COMPLETED;
-            ScriptEventDelegate events = _scriptEvents;
-            _scriptEvents = null;
-            _request = null;
+            ScriptEventDelegate events = detachEvents();
             if (events != null) Helpers.Invoke(_host, new Invoker(() =>
                 {
                     events.TriggerEvent("onerror", new object[] { e.Message });
@@ -1008,6 +1000,17 @@ namespace WebClientEngine
                 _scriptEvents.Dispose();
                 _scriptEvents = null;
             }
+        }
+
+        /// <summary>
+        /// A finished or failed request lets go of its handlers before they run, so that they may open and send the next one
+        /// </summary>
+        private ScriptEventDelegate detachEvents()
+        {
+            ScriptEventDelegate events = _scriptEvents;
+            _scriptEvents = null;
+            _request = null;
+            return events;
         }
     }
 }
