@@ -237,6 +237,7 @@ namespace Utils
         {
             bool retVal = false;
             IntPtr protHandle = IntPtr.Zero;
+            Process[] explorers = new Process[0];
 
             try
             {
@@ -244,7 +245,8 @@ namespace Utils
                 uint sessionID = Interop.Win32API.WTSGetActiveConsoleSessionId();
                 IntPtr explorerHnd = IntPtr.Zero;
 
-                foreach (Process proc in Process.GetProcessesByName("explorer"))
+                explorers = Process.GetProcessesByName("explorer");
+                foreach (Process proc in explorers)
                 {
                     if (proc.SessionId == sessionID)
                     {
@@ -268,6 +270,10 @@ namespace Utils
                 {
                     Interop.Win32API.CloseHandle(protHandle);
                     protHandle = IntPtr.Zero;
+                }
+                foreach (Process proc in explorers)
+                {
+                    proc.Dispose();
                 }
             }
 
