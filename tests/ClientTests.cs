@@ -36,7 +36,7 @@ namespace Tests
     }
 
     /// <summary>
-    /// 004_WebClientEngine: window.external and the page's script objects, without a display.
+    /// WebClientEngine: window.external and the page's script objects, without a display.
     /// Environment variables of the Windows stand-in are set per test, so the tests run in turn.
     /// </summary>
     public class ClientTests
