@@ -117,8 +117,8 @@ namespace HttpService
                 // Handlers found under the "handlers" subfolder are loaded before the built-in
                 // Browse and Media handlers are added.
                 _handlersManager.Load(Path.Combine(_config.HTTPDir, "handlers"), env);
-                _handlersManager.Add(new GeneralHandler<HttpService.Handlers.Browse>(), env);
-                _handlersManager.Add(new GeneralHandler<HttpService.Handlers.Media>(), env);
+                _handlersManager.Add(new GeneralHandler<Browse>(), env);
+                _handlersManager.Add(new GeneralHandler<Media>(), env);
 
                 //------------------- work with handlers -------------------
                 _rmService = new RemoteServer(_config.HTTPPort, _config.HTTPSPort);
@@ -150,18 +150,18 @@ namespace HttpService
                         l.Start();
 
                     }
-                    catch (Exception ex1)
+                    catch (Exception ex)
                     {
-                        WriteErrorToLog("Exception at HTTPServer.Listen: {0}\r\n{1}", ex1.Message, ex1.StackTrace);
+                        WriteErrorToLog("Exception at HTTPServer.Listen: {0}\r\n{1}", ex.Message, ex.StackTrace);
                     }
 
                     try
                     {
                         _config.CreateIEShortCut();
                     }
-                    catch (Exception ex1)
+                    catch (Exception ex)
                     {
-                        WriteErrorToLog("Exception at HTTPServer.Listen, CreateIEShortCut: {0}\r\n{1}", ex1.Message, ex1.StackTrace);
+                        WriteErrorToLog("Exception at HTTPServer.Listen, CreateIEShortCut: {0}\r\n{1}", ex.Message, ex.StackTrace);
                     }
 
                     // accept connected clients as long as we're not stopping

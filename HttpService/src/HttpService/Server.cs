@@ -150,7 +150,7 @@ namespace HttpService
                 || string.Equals(full + separator, root, StringComparison.OrdinalIgnoreCase);
         }
 
-        private bool LoadFile(HttpService.Utils.HttpContext httpContext, string path)
+        private bool LoadFile(HttpContext httpContext, string path)
         {
             if (File.Exists(path))
             {
@@ -180,13 +180,13 @@ namespace HttpService
             return false;
         }
 
-        private void SetHeader(HttpService.Utils.HttpContext ctx, int code, string contenttype)
+        private void SetHeader(HttpContext ctx, int code, string contenttype)
         {
             ctx.Context.Response.StatusCode = code;
             ctx.Context.Response.ContentType = contenttype;
         }
 
-        private void SetHeaderCompatibility(HttpService.Utils.HttpContext ctx)
+        private void SetHeaderCompatibility(HttpContext ctx)
         {
             ctx.Context.Response.AddHeader("X-UA-Compatible", "IE=edge");
         }
@@ -194,7 +194,7 @@ namespace HttpService
         /// <summary>
         /// Error pages go through the same pump as files. errorcode is only used for the log line.
         /// </summary>
-        private void SetBody(HttpService.Utils.HttpContext httpContext, int errorcode, string bodyStr)
+        private void SetBody(HttpContext httpContext, int errorcode, string bodyStr)
         {
             httpContext.SpeedTester.Start();
 
@@ -208,7 +208,7 @@ namespace HttpService
         /// Each step has its own guard, so a failure in one still runs the rest. The client
         /// response is flushed and closed before the source stream.
         /// </summary>
-        private void Close(HttpService.Utils.HttpContext ctx)
+        private void Close(HttpContext ctx)
         {
             try
             {
@@ -288,13 +288,13 @@ namespace HttpService
         /// </summary>
         private void Handler_Processed(object sender, HttpEventArgs e)
         {
-            var httpContext = (HttpService.Utils.HttpContext)sender;
+            var httpContext = (HttpContext)sender;
 
             try
             {
                 httpContext.SpeedTester.Start();
 
-                ((HttpService.Utils.HttpContext)sender).Processed -= Handler_Processed;
+                httpContext.Processed -= Handler_Processed;
 
                 // Headers and cookies must be copied before the first write, because the response
                 // headers are sent with it.
@@ -334,11 +334,11 @@ namespace HttpService
 
         private void copyToAsync(IAsyncResult rs)
         {
-            HttpService.Utils.HttpContext ctx = null;
+            HttpContext ctx = null;
 
             try
             {
-                ctx = (HttpService.Utils.HttpContext)rs.AsyncState;
+                ctx = (HttpContext)rs.AsyncState;
 
                 var count = ctx.OutStream.EndRead(rs);
 
@@ -367,11 +367,11 @@ namespace HttpService
 
         private void writerAsync(IAsyncResult rs)
         {
-            HttpService.Utils.HttpContext ctx = null;
+            HttpContext ctx = null;
 
             try
             {
-                ctx = (HttpService.Utils.HttpContext)rs.AsyncState;
+                ctx = (HttpContext)rs.AsyncState;
 
                 ctx.Context.Response.OutputStream.EndWrite(rs);
 

@@ -10,7 +10,7 @@ namespace HttpService.Utils
     /// Wraps an HttpListenerContext. Response headers and cookies are gathered in this object and
     /// are not copied to the listener response here.
     /// </summary>
-    class HttpContext : global::Utils.IHttpContext, IDisposable
+    class HttpContext : IHttpContext, IDisposable
     {
         event EventHandler<HandlerEventArgs> closed;
         event EventHandler<HttpEventArgs> processed;
@@ -20,7 +20,7 @@ namespace HttpService.Utils
         WebHeaderCollection _headers = new WebHeaderCollection();
         CookieCollection _cookies = new CookieCollection();
         Stream _outStream = null;
-        global::Utils.Boundaries _boundaries = new global::Utils.Boundaries();
+        Boundaries _boundaries = new Boundaries();
         object _handlerContext = null;
         Session _session = null;
         Guid _key = Guid.NewGuid();
@@ -196,9 +196,7 @@ namespace HttpService.Utils
             get
             {
                 // The user agent is parsed again on every access; nothing is cached.
-                global::Utils.UAParser.Parser parser = global::Utils.UAParser.Parser.GetDefault();
-                global::Utils.UAParser.ClientInfo clientInfo = parser.Parse(_ctx.Request.UserAgent);
-                return clientInfo;
+                return global::Utils.UAParser.Parser.GetDefault().Parse(_ctx.Request.UserAgent);
             }
         }
 
@@ -254,7 +252,7 @@ namespace HttpService.Utils
                 // Length throws NotSupportedException on non-seekable streams. In that case the
                 // result rests only on the null and CanRead checks.
                 try { can = can && OutStream.Length > 0; }
-                catch { can = can; }
+                catch { }
                 return can;
             }
         }

@@ -116,7 +116,7 @@ namespace HttpService.Utils
 
         public bool ValidateSessions()
         {
-            bool IsOne = false;
+            bool anyExpired = false;
             // Iterates over a copy because ValidateSession removes expired entries, and removing
             // from the dictionary being enumerated would throw InvalidOperationException. The lock
             // keeps request threads out until the pass is done.
@@ -128,19 +128,19 @@ namespace HttpService.Utils
                 {
                     if (!ValidateSession(kv.Key, kv.Value))
                     {
-                        IsOne = true;
+                        anyExpired = true;
                     }
                 }
             }
 
             // LogoutClient runs when no session expired in this pass, including when the list is
             // empty. StartClient runs only when at least one expired.
-            if (!IsOne)
+            if (!anyExpired)
             {
                 ((IKeepAlive)owner).LogoutClient();
             }
 
-            return IsOne;
+            return anyExpired;
         }
 
         public void CleanupSessions()
