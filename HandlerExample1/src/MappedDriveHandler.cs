@@ -55,48 +55,48 @@ namespace HandlerExample1
             ThreadPool.QueueUserWorkItem(
                      new WaitCallback((ctx) =>
                      {
-                         IHttpContext context1 = (IHttpContext)ctx;
+                         IHttpContext httpContext = (IHttpContext)ctx;
                          // Set before the try so the catch block can use it. If parsing fails
                          // before the callback is read, the error reply starts with a bare
                          // parenthesis.
                          string jasonCallback = string.Empty;
                          try
                          {
-                             string fileName = context1.URL.LocalPath.Replace("/", "\\");
+                             string fileName = httpContext.URL.LocalPath.Replace("/", "\\");
 
-                             NameValueCollection queryNVC = HttpUtility.ParseQueryString(context1.URL.Query);
+                             NameValueCollection queryNVC = HttpUtility.ParseQueryString(httpContext.URL.Query);
                              // The callback name is inserted into the script unescaped, so only
                              // names that pass IsCallbackName are used. Anything else falls back
                              // to the literal "jasonCallback".
-                             jasonCallback = Helpers.IsCallbackName(queryNVC["jasonCallback"]) ? queryNVC["jasonCallback"] : "jasonCallback";
+                             jasonCallback = Helpers.IsCallbackName(queryNVC[Helpers.JsonCallback]) ? queryNVC[Helpers.JsonCallback] : Helpers.JsonCallback;
 
-                             string reslt = string.Empty;
+                             string result = string.Empty;
 
                              switch (fileName.Replace("\\", ""))
                              {
                                  case @"getmappeddrives.js":
-                                     reslt = GetMappedDrives();
+                                     result = GetMappedDrives();
                                      break;
                                  default:
                                      throw new NotSupportedException();
                              }
 
                              // The reply takes the form cb({meta: {...}, result: [...] }).
-                             Helpers.JsonpReply(context1, jasonCallback, 200, reslt);
+                             Helpers.JsonpReply(httpContext, jasonCallback, StatusCodes.Status200OK, result);
                          }
                          catch (Exception ex)
                          {
                              // The message is escaped and quoted so the result stays a single
                              // string literal.
-                             string reslt = @"""" + HttpUtility.JavaScriptStringEncode(ex.Message) + @"""";
-                             Helpers.JsonpReply(context1, jasonCallback, 500, reslt);
-                             context1.OnLogging(ex.Message);
+                             string result = @"""" + HttpUtility.JavaScriptStringEncode(ex.Message) + @"""";
+                             Helpers.JsonpReply(httpContext, jasonCallback, StatusCodes.Status500InternalServerError, result);
+                             httpContext.OnLogging(ex.Message);
                          }
                          finally
                          {
                              // Runs on both the success and error paths, so completion is always
                              // signalled.
-                             context1.OnProcessed();
+                             httpContext.OnProcessed();
                          }
                      }),
                      context);

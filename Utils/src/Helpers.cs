@@ -144,11 +144,11 @@ namespace Utils
         /// <summary>
         /// Puts the JSONP reply cb({meta: {...}, result: ... }) with its status into the context.
         /// </summary>
-        public static void JsonpReply(IHttpContext context, string jasonCallback, int code, string reslt)
+        public static void JsonpReply(IHttpContext context, string jasonCallback, int code, string result)
         {
             Header(context, code, GetMimeType(".js"));
-            string resltJason = jasonCallback + "({meta: {" + GetMeta(code) + "}, result: " + reslt + " })";
-            context.OutStream = new MemoryStream(Encoding.UTF8.GetBytes(resltJason));
+            string resultJson = jasonCallback + "({meta: {" + GetMeta(code) + "}, result: " + result + " })";
+            context.OutStream = new MemoryStream(Encoding.UTF8.GetBytes(resultJson));
         }
 
         public static string GetErrorDesc(int code)
