@@ -471,7 +471,7 @@ namespace WebClientEngine {
         public object OnShow {
             get {
                 if (null != _scriptEvents) {
-                    return _scriptEvents.Get("OnShow") as object;
+                    return _scriptEvents.Get("OnShow");
                 }
                 return null;
             }
@@ -493,7 +493,7 @@ namespace WebClientEngine {
         public object OnHide {
             get {
                 if (null != _scriptEvents) {
-                    return _scriptEvents.Get("OnHide") as object;
+                    return _scriptEvents.Get("OnHide");
                 }
                 return null;
             }
@@ -515,7 +515,7 @@ namespace WebClientEngine {
         public object OnBalloonClicked {
             get {
                 if (null != _scriptEvents) {
-                    return _scriptEvents.Get("OnBalloonClicked") as object;
+                    return _scriptEvents.Get("OnBalloonClicked");
                 }
                 return null;
             }
@@ -537,7 +537,7 @@ namespace WebClientEngine {
         public object OnRemoteFolderOpen {
             get {
                 if (null != _scriptEvents) {
-                    return _scriptEvents.Get("OnRemoteFolderOpen") as object;
+                    return _scriptEvents.Get("OnRemoteFolderOpen");
                 }
                 return null;
             }
@@ -589,12 +589,12 @@ namespace WebClientEngine {
 
         private void StartLocalExplorerAsync(object address) {
             // Impersonating current credentials
-            using (Utils.ProcessImpersonation result = new Utils.ProcessImpersonation()) {
+            using (Utils.ProcessImpersonation impersonation = new Utils.ProcessImpersonation()) {
                 // Add result code
                 string message = string.Empty;
                 bool opened = false;
                 // Open the URL address and browse for the content on the remote machine
-                result.Impersonate(() => {
+                impersonation.Impersonate(() => {
                     opened = Utils.Helpers.StartExplorer(address.ToString(), true, 0, out message);
                     return null;
                 });

@@ -111,8 +111,7 @@ namespace WebClientEngine.UI
                             return 0;
                         IntPtr iUnk;
                         Marshal.QueryInterface(lParam, ref ShellGUIDs.IID_IFolderFilterSite, out iUnk);
-                        object dlgImpl = Marshal.GetTypedObjectForIUnknown(iUnk, typeof (IFolderFilterSite));
-                        IFolderFilterSite folderFilterSite = (IFolderFilterSite)dlgImpl;
+                        IFolderFilterSite folderFilterSite = (IFolderFilterSite)Marshal.GetTypedObjectForIUnknown(iUnk, typeof (IFolderFilterSite));
                         // Attaches the filter for this dialog, so InvalidDirectories takes effect
                         // as the tree is browsed.
                         folderFilterSite.SetFilter(new FolderBrowserDialogFilter(this));

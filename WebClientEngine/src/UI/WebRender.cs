@@ -36,7 +36,7 @@ namespace WebClientEngine.UI
             /// <param name="ppvObject"></param>
             /// <returns>1 if this is a request for the new window manager, -1 for other requests.</returns>
             public int QueryService(ref Guid guidService, ref Guid
-riid, out nint ppvObject)
+riid, out IntPtr ppvObject)
             {
                 // The manager is handed out only when both the service id and the interface id
                 // equal _managerId. Any other request gets a zero pointer and -1.
@@ -166,7 +166,7 @@ uCommand, uint dwData, tagPOINT ptMouse, Object pDispatchObjectHit)
         /// <param name="m"></param>
         protected override void WndProc(ref Message m)
         {
-            switch ((int)m.Msg)
+            switch (m.Msg)
             {
                 case WM_PARENTNOTIFY:
                     // Closing is never raised in the designer.
